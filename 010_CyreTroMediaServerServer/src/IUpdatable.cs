@@ -1,0 +1,10 @@
+namespace CyreTro.MediaServer.Server
+{
+    /// <summary>
+    /// Update returns a uint result.
+    /// </summary>
+    public interface IUpdatable
+    {
+        uint Update();
+    }
+}
