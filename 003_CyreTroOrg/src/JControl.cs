@@ -14,7 +14,7 @@ namespace CyreTro.Org
             ControlEval(string.Format("{0}.decoratePlugin()", iSelector));
         }
         
-        public void DoAction(string aAction, string[] aParameters)
+        public void DoAction(string aAction, params string[] aParameters)
         {
             // aAction and the parameters are put into script without encoding. String arguments
             // need StringVal first, or they will not be valid JavaScript literals.

@@ -19,7 +19,7 @@ namespace CyreTro.Org
 	/// <summary>
 	/// Scrolling panel; the bools are lowercased because the markup attributes take true or false.
 	/// </summary>
-	public class JScroller : ContainerControl, IBasicControl, IClickableControl
+	public class JScroller : ContainerControl, IContainerControl, IBasicControl, IClickableControl
 	{
 		internal JScroller(IModuleControl aModuleControl, JScrollerOptions aOptions)
 			: base(aModuleControl, "<div id='{0}' data-ohj='ohjscroller' data-hscroll='{1}' data-vscroll='{2}'></div>", aModuleControl.Id, aOptions.HorizontalScroll.ToString().ToLower(), aOptions.VerticalScroll.ToString().ToLower())

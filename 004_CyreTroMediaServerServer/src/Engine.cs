@@ -70,6 +70,7 @@ namespace CyreTro.MediaServer.Server
         private readonly BrowseHandler iBrowseHandler;
         
         private readonly WatchableBrowseTree iBrowseTree;
+        private BrowseTreePersistor iBrowseTreePersistor;
 
         private readonly BrowseTreePrecacher iBrowseTreePrecacher;
         private readonly BrowseNodeCacher iBrowseNodeCacher;
@@ -117,8 +118,11 @@ namespace CyreTro.MediaServer.Server
 
         private readonly LanguageManager iLanguageManager;
         private readonly Watcher<System.Globalization.CultureInfo> iLanguageWatcher;
+        private readonly Watcher<bool> iIgnoreArticlesWatcher;
 
         private readonly JukeboxManager iJukeboxManager;
+
+        private readonly TelnetServer iTelnetServer;
 
         private readonly ImageAnalyser iImageAnalyser;
         private readonly ImageResourceLocator iImageResourceLocator;
@@ -212,16 +216,24 @@ namespace CyreTro.MediaServer.Server
             iHttpHandlerMediaApp = new HttpGetHandlerAudio(iMediaAppManager);
             iHttpHandlerIcon = new HttpGetHandlerAudio(iIconHandler);
 
-            iQueryHandler = new QueryHandler(iDatabase, iTagManager, iVariousArtistsTransformer, iLanguageManager.WatchableSortCulture);
-            iBrowseHandler = new BrowseHandler();
+            iQueryHandler = new QueryHandler(iDatabase, iTagManager, iVariousArtistsTransformer, iLanguageManager.WatchableSortCulture, iLanguageManager.WatchableIgnoreArticles);
 
             
             iBrowseTree = new WatchableBrowseTree(iWatchableThread, iTagManager);
-            // The default browse tree is built on the watchable thread, which owns the tree. Each
-            // map string reads "source by grouping then sort keys". For example, "Artist" groups
-            // audio by album artist, then orders by album title, codec, disc, track and title.
+            iBrowseHandler = new BrowseHandler(iBrowseTree);
+            // The browse tree is loaded from disk on the watchable thread, which owns the tree. With
+            // no saved tree the defaults are added. Each map string reads "source by grouping then
+            // sort keys". For example, "Artist" groups audio by album artist, then orders by album
+            // title, codec, disc, track and title.
             iWatchableThread.Execute(() =>
                 {
+                    iBrowseTreePersistor = new BrowseTreePersistor(iDataRoot, iBrowseTree);
+
+                    if (!iBrowseTreePersistor.Uninitialised)
+                    {
+                        return;
+                    }
+
                     iBrowseTree.AddBrowseChild("Artist", "audio by album.artist by album sort title then sort codec sort disc sort track sort title");
                     iBrowseTree.AddBrowseChild("Album", "audio by album sort title sort artist then sort codec sort disc sort track sort title");
                     iBrowseTree.AddBrowseChild("Genre", "audio by genre then sort artist sort title sort codec sort album.title sort track");
@@ -294,6 +306,14 @@ namespace CyreTro.MediaServer.Server
                 }
             );
 
+            iIgnoreArticlesWatcher = iLanguageManager.WatchableIgnoreArticles.CreateWatcher(null, (newValue, oldValue) =>
+                {
+                    iQueryHandler.Refresh();
+                    iBrowseTreePrecacher.Refresh();
+                    iBrowseTreeManager.Refresh();
+                }
+            );
+
             iQueryManager = new TcpServerQuery(iDataRoot, iWatchableThread, iUpnpManager, iQueryHandler, iTagManager);
             iBrowseManager = new TcpServerBrowse(iDataRoot, iWatchableThread, iUpnpManager, iBrowseHandler, iTagManager);
 
@@ -310,6 +330,9 @@ namespace CyreTro.MediaServer.Server
 
             // HTTP is opened only after every handler, including the jukebox, has been registered.
             iHttpManager.Open();
+
+            // The text shell is served on loopback, one MediaShell per connection.
+            iTelnetServer = new TelnetServer(iDataRoot, iWatchableThread, new MediaShellTelnetSessionFactory(this));
         }
 
         /// <summary>
@@ -379,6 +402,7 @@ namespace CyreTro.MediaServer.Server
         private void BrowseTreePrecacherCompleted(Object sender, EventArgs e)
         {
             iBrowsableSplitter.Update();
+            iBrowseHandler.Refresh();
         }
 
         public IWatchable<string> FriendlyName
@@ -725,6 +749,9 @@ namespace CyreTro.MediaServer.Server
         /// </summary>
         public void Dispose()
         {
+            Console.WriteLine("Disposing TelnetServer");
+            iTelnetServer.Dispose();
+
             Console.WriteLine("Disposing JukeboxManager");            
             iJukeboxManager.Dispose();
 
@@ -736,6 +763,7 @@ namespace CyreTro.MediaServer.Server
 
             Console.WriteLine("Disposing LanguageWatcher");
             iLanguageWatcher.Dispose();
+            iIgnoreArticlesWatcher.Dispose();
 
             Console.WriteLine("Disposing VariousArtistsTextWatcher");
             iVariousArtistsTextWatcher.Dispose();
@@ -744,7 +772,8 @@ namespace CyreTro.MediaServer.Server
             iBrowseNodeCacher.Dispose();
 
             Console.WriteLine("Disposing BrowseTreePersistor");
-            
+            iBrowseTreePersistor.Dispose();
+
             Console.WriteLine("Disposing BrowseTreePrecacher");
             iBrowseTreePrecacher.Dispose();
 

@@ -590,8 +590,8 @@ namespace CyreTro.MediaServer.Server
         /// <summary>
         /// Reads one line at a time and hands each tokenised line to the watchable thread, so every
         /// command handler and every engine call runs there rather than on the reading thread. The
-        /// loop ends only when the exit command sets iExit or when an exception escapes; no other
-        /// input stops it.
+        /// loop ends when the exit command sets iExit, when the input ends or when an exception
+        /// escapes.
         /// </summary>
         public void Run()
         {
@@ -614,6 +614,10 @@ namespace CyreTro.MediaServer.Server
 
                         // run on main thread
                         iWatchableThread.Execute(() => Command(tokens));
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
             }
@@ -639,6 +643,7 @@ namespace CyreTro.MediaServer.Server
                 iMediaAppWatcher.Dispose();
                 iItunesWatcher.Dispose();
                 iSubnetWatcher.Dispose();
+                iHttpWatcher.Dispose();
                 iFolderWatcher.Dispose();
             });
         }

@@ -21,8 +21,10 @@ namespace CyreTro.MediaServer.Server
         private ITagManager iTagManager;
         private readonly IDatabaseFilter iDatabaseFilter;
         private readonly Watcher<CultureInfo> iSortCultureWatcher;
+        private readonly Watcher<bool> iIgnoreArticlesWatcher;
         private readonly object iSettingsLock = new object();
         private CultureInfo iSortCulture;
+        private bool iIgnoreArticles;
 
         private String iCacheLock;
         private Dictionary<String, IEnumerable<IDatum>> iPrecache;
@@ -30,7 +32,7 @@ namespace CyreTro.MediaServer.Server
         private Queue<String> iQueue;
 
         public QueryHandler(IDatabase aDatabase, ITagManager aTagManager, IDatabaseFilter aDatabaseFilter,
-            IWatchable<CultureInfo> aSortCulture)
+            IWatchable<CultureInfo> aSortCulture, IWatchable<bool> aIgnoreArticles)
         {
             iDatabase = aDatabase;
             iTagManager = aTagManager;
@@ -47,6 +49,14 @@ namespace CyreTro.MediaServer.Server
                 (culture) => { SetSortCulture(culture); },
                 (newCulture, oldCulture) => { SetSortCulture(newCulture); }
                 );
+
+            iIgnoreArticlesWatcher = aIgnoreArticles.CreateWatcher((ignore) =>
+            {
+                lock (iSettingsLock)
+                {
+                    iIgnoreArticles = ignore;
+                }
+            });
         }
 
         private void SetSortCulture(CultureInfo aCulture)
@@ -184,13 +194,15 @@ namespace CyreTro.MediaServer.Server
         private DatumAdvancedSortHandler GetSortHandler(IEnumerable<ITag> aSortTags)
         {
             CultureInfo sortCulture;
+            bool ignoreArticles;
 
             lock (iSettingsLock)
             {
                 sortCulture = iSortCulture;
+                ignoreArticles = iIgnoreArticles;
             }
             // Culture is copied under the lock so one sort uses a single consistent CompareInfo.
-            return new DatumAdvancedSortHandler(sortCulture.CompareInfo, aSortTags);
+            return new DatumAdvancedSortHandler(sortCulture.CompareInfo, aSortTags, ignoreArticles);
         }
 
         private IEnumerable<IDatum> Sort(IEnumerable<IDatum> aList, IEnumerable<ITag> aSortTags)
@@ -225,6 +237,7 @@ namespace CyreTro.MediaServer.Server
         public void Dispose()
         {
             iSortCultureWatcher.Dispose();
+            iIgnoreArticlesWatcher.Dispose();
         }
     }
 }

@@ -33,10 +33,10 @@ namespace CyreTro.MediaServer.Client
         {
             iQueryHandler = aQueryHandler;
             iBrowseTree = aBrowseTree;
-            // Initialise runs before Value is read. The home page is built once here from that
+            // Open runs before Value is read. The home page is built once here from that
             // snapshot, and no shown code rebuilds it.
             iMirror = new Mirror<IBrowseChild>(iBrowseTree.BrowseTree);
-            iMirror.Initialise();
+            iMirror.Open();
             iHomePage = new List<ViewableDatum>(iMirror.Value.Select(s => new ViewableDatum(s.Name)));
             iLocation = new List<String>();
             iPage = new List<ViewableDatum>();

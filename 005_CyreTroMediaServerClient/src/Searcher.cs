@@ -255,7 +255,7 @@ namespace CyreTro.MediaServer.Client
             // swallowed. Results added before the failure stay in the page.
             try
             {
-                Request request = new Request(TagRealm.Audio);
+                Request request = new Request(TagRealm.Server);
 
                 // A null tag searches free text; otherwise the text is matched within the named
                 // audio tag.

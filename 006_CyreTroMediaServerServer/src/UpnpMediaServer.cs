@@ -296,7 +296,7 @@ namespace CyreTro.MediaServer.Server
                 iHttpPort = aValue;
                 UpdateUpnpBrowsableLocked();
                 iDevice.Modify((device) => {
-                    device.SetAttribute("Upnp.presentationURL", ":" + aValue + "//");
+                    device.SetAttribute("Upnp.PresentationUrl", ":" + aValue + "//");
                 } );
             }
         }

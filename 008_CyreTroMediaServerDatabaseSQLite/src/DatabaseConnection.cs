@@ -654,7 +654,7 @@ namespace CyreTro.MediaServer.Database.SQLite
             string extraWhere = set.GetWhere();
             // Shouldn't actually need to restrict tag range except testing has indicated this may save us evaluating a few extra Item values.
             // It could cause problems if this operator was made public.
-            string cmd = string.Format("SELECT Key, KeyTag, KeyItem, Value FROM Metadatum {0} KeyTag > {1};", extraWhere, iTagManager.MaxSystemTagId);
+            string cmd = string.Format("SELECT Key, KeyTag, KeyItem, Value FROM Metadatum {0} KeyTag > {1} ORDER BY KeyItem;", extraWhere, iTagManager.MaxSystemTagId);
 
             using (SQLiteCommand command = new SQLiteCommand(cmd, iConnection))
             {

@@ -41,7 +41,8 @@ namespace CyreTro.MediaServer.Database.SQLite
 
         public string GetDelete()
         {
-            return iCommand != null ? string.Format("DELETE FROM Metadatum WHERE KeyItem IN ({0});", iCommand) : "DELETE FROM Metadatum;";
+            // The items are taken into a table first, because the set's query may read either table.
+            return iCommand != null ? string.Format("CREATE TEMP TABLE Removed AS {0}; DELETE FROM Fts WHERE KeyItem IN (SELECT KeyItem FROM Removed); DELETE FROM Metadatum WHERE KeyItem IN (SELECT KeyItem FROM Removed); DROP TABLE Removed;", iCommand) : "DELETE FROM Fts; DELETE FROM Metadatum;";
         }
 
         public void AddParametersTo(SQLiteCommand aCommand)

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace CyreTro.MediaServer.Server
 {
-    public class BrowsableNodeManager : IBrowsableNodeManager
+    public class BrowsableNodeManager : IBrowsableNodeManager, IAtomicHandler, IBrowsableNodeHandler
     {
         private const uint kModeratorTimeout = 3000u;
         private readonly string iId;

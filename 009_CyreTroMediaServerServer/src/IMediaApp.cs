@@ -52,7 +52,7 @@ namespace CyreTro.MediaServer.Server
         void Refresh();
         void Update(IMediaApp aMediaApp);
         /// <summary>
-        /// Delete is called before Dispose when an app leaves the repository; Close is called
+        /// Delete is called before Close when an app leaves the repository; Close is called
         /// before Dispose when the manager shuts down.
         /// </summary>
         void Delete();

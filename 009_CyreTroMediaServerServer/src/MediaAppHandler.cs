@@ -25,7 +25,7 @@ namespace CyreTro.MediaServer.Server
         private readonly IBrowsableNodeManager iBrowsableNodeManager;
         private readonly ITagManager iTagManager;
 
-        private readonly BrowsableNodeContainer iHome;
+        private BrowsableNodeContainer iHome;
         private readonly Watchable<IMediaAppStatus> iStatus;
 
         private readonly IImageResourceLocator iImageResourceLocator;
@@ -511,6 +511,7 @@ namespace CyreTro.MediaServer.Server
             using (IAtomic t = iBrowsableNodeManager.CreateTransaction())
             {
                 iBrowsableNodeManager.RemoveTree(t, iHome.Id);
+                iHome = new BrowsableNodeContainer(iMediaApp.Id + iMediaApp.Root.Id);
                 iBrowsableNodeManager.Add(t, l);
             }
             Directory.Delete(iDeletingRoot, true);
@@ -543,6 +544,7 @@ namespace CyreTro.MediaServer.Server
                 if (!iDeleted && !iClose)
                 {
                     iWatchableThread.Schedule(() => { iStatus.Update(new MediaAppStatus(iMediaApp, false, true, iEnabled)); });
+                    iRefreshing = true;
                     if (iInitialised)
                     {
                         DownloadLocked();
@@ -551,6 +553,7 @@ namespace CyreTro.MediaServer.Server
                     {
                         InitialiseLocked();
                     }
+                    iRefreshing = false;
                     // Reports iQueued, so status stays "queued" if another pass was requested
                     // while this one ran.
                     iWatchableThread.Schedule(() => { iStatus.Update(new MediaAppStatus(iMediaApp, iQueued, false, iEnabled)); });

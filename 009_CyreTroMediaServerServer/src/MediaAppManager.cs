@@ -324,7 +324,7 @@ namespace CyreTro.MediaServer.Server
                         foreach (KeyValuePair<string, IMediaAppHandler> item in removeList)
                         {
                             item.Value.Delete();
-                            item.Value.Dispose();
+                            item.Value.Close();
                             iMediaAppHandlers.Remove(item.Key);
                             UpdateHomeContainerLocked();
                         }

@@ -27,7 +27,7 @@ namespace CyreTro.MediaServer.Server
         {
             try
             {
-                DateTime date = DateTime.Parse(aDateTime);
+                DateTime date = DateTime.Parse(aDateTime).ToUniversalTime();
                 bool past = (date < iNow);
                 return past;
             }
@@ -42,7 +42,7 @@ namespace CyreTro.MediaServer.Server
         {
             try
             {
-                DateTime date = DateTime.Parse(aDateTime);
+                DateTime date = DateTime.Parse(aDateTime).ToUniversalTime();
                 bool future = (date > iNow);
                 return future;
             }

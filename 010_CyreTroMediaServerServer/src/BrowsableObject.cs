@@ -361,7 +361,7 @@ namespace CyreTro.MediaServer.Server
                 {
                     // The root container is built fresh each time, carrying the current update id,
                     // so clients can see that it changed.
-                    return new BrowsableContainer("0", "0", iUpdateId, null, null, null, null);
+                    return new BrowsableContainer("0", "-1", iUpdateId, null, null, null, null);
                 }
                 else
                 {

@@ -1,23 +1,54 @@
+using System.Collections.Generic;
+
+using CyreTro.Os.App;
+
 namespace CyreTro.MediaServer.Server
 {
     public class BrowseHandler : IBrowseHandler, IRefreshable
     {
-        public BrowseHandler()
+        private readonly IMirror<IBrowseChild> iMirror;
+        private readonly List<BrowseSession> iSessions;
+
+        public BrowseHandler(IBrowseTree aBrowseTree)
         {
+            iMirror = new Mirror<IBrowseChild>(aBrowseTree.BrowseTree);
+            iMirror.Open();
+            iSessions = new List<BrowseSession>();
         }
 
         public IBrowseSession CreateBrowseSession()
         {
-            // No browse sessions are created, so callers always get null.
-            return null;
+            var session = new BrowseSession(iMirror, (s) => { lock (iSessions) { iSessions.Remove(s); } });
+
+            lock (iSessions)
+            {
+                iSessions.Add(session);
+            }
+
+            return session;
         }
 
+        /// <summary>
+        /// Tells every open session that the browsed content has changed.
+        /// </summary>
         public void Refresh()
         {
+            List<BrowseSession> sessions;
+
+            lock (iSessions)
+            {
+                sessions = new List<BrowseSession>(iSessions);
+            }
+
+            foreach (var session in sessions)
+            {
+                session.Changed();
+            }
         }
 
         public void Dispose()
         {
+            iMirror.Dispose();
         }
     }
 
@@ -60,7 +91,10 @@ namespace CyreTro.MediaServer.Server
                         }
                     }
 
-                    node = iQueue.Dequeue();
+                    lock (iQueue)
+                    {
+                        node = iQueue.Dequeue();
+                    }
                     request = node.CreateRequest();
 
                     iQueryHandler.Query(request);
@@ -73,6 +107,12 @@ namespace CyreTro.MediaServer.Server
 
         public void Queue(IBrowseNode aNode)
         {
+            lock (iQueue)
+            {
+                iQueue.Enqueue(aNode);
+            }
+
+            iSemaphore.Release();
         }
 
         public void Dispose()

@@ -733,6 +733,8 @@ namespace CyreTro.MediaServer.Server
         {
             iTagManager = aTagManager;
             iLocators = new Dictionary<ITag, IHttpResourceLocator>();
+            iLocators.Add(aTagManager.Audio["year"], new ResourceLocatorContainerArtworkAudioYear());
+            iLocators.Add(aTagManager.Audio["weight"], new ResourceLocatorContainerArtworkAudioWeight(aAppRoot));
         }
 
         public IHttpResource Find(IEnumerable<string> aPath, string aQuery)

@@ -484,6 +484,8 @@ namespace CyreTro.Os
                     Directory.Delete(installRoot, true);
                 }
 
+                Directory.CreateDirectory(installRoot);
+
                 try {
                     Unzip(aZip, installRoot);
                 }

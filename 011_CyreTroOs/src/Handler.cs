@@ -65,7 +65,7 @@ namespace CyreTro.Os
         }
     }
 
-    public class HttpAdapter : IHttpRequest
+    public class HttpAdapter : CyreTro.Os.App.IHttpRequest
     {
         private readonly IHttpEnvironment iEnvironment;
 

@@ -152,6 +152,12 @@ namespace CyreTro.Os
 
                             IEnumerable<IToken> tokens = Tokeniser.Tokenise(line);
 
+                            // A line without five tokens (such as the continuation of a
+                            // multi-line message) is skipped.
+                            if (tokens.Count() != 5) {
+                                continue;
+                            }
+
                             string time = tokens.ElementAt(0).Value;
                             string type = tokens.ElementAt(3).Value;
                             string message = tokens.ElementAt(4).Value;
@@ -185,9 +191,9 @@ namespace CyreTro.Os
                         CreateLogfileLocked(aTimestamp);
                     }
 
-                    // Columns are time with milliseconds, app, severity, type, then the message in
-                    // single quotes.
-                    iFile.WriteLine("{0}.{1:D3}   {2,-30} {3,-10} {4,-20} '{5}'", aTimestamp.ToLongTimeString(), aTimestamp.Millisecond, aApp, aSeverity, aType, aMessage);
+                    // Columns are date and time with milliseconds, app, severity, type, then the
+                    // message in single quotes.
+                    iFile.WriteLine("{0}.{1:D3}   {2,-30} {3,-10} {4,-20} '{5}'", aTimestamp.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), aTimestamp.Millisecond, aApp, aSeverity, aType, aMessage);
                 }
             }
             catch {

@@ -6,7 +6,7 @@ namespace CyreTro.Org
     /// <summary>
     /// A plain div used to group other controls; it adds no styling of its own.
     /// </summary>
-    public class CoreContainer : ContainerControl
+    public class CoreContainer : ContainerControl, IContainerControl
     {
         internal CoreContainer(IModuleControl aModuleControl)
             : base(aModuleControl, "<div id='{0}' />", aModuleControl.Id)

@@ -7,7 +7,7 @@ namespace CyreTro.Org
     /// An unordered list; children are normally CoreListItem controls, though any IControl is
     /// accepted.
     /// </summary>
-    public class CoreList : ContainerControl
+    public class CoreList : ContainerControl, IContainerControl
     {
         internal CoreList(IModuleControl aModuleControl)
             : base(aModuleControl, "<ul id='{0}' />", aModuleControl.Id)

@@ -6,7 +6,7 @@ namespace CyreTro.Org
     /// <summary>
     /// A single li element that can hold any controls as its content.
     /// </summary>
-    public class CoreListItem : ContainerControl
+    public class CoreListItem : ContainerControl, IContainerControl
     {
         internal CoreListItem(IModuleControl aModuleControl)
             : base(aModuleControl, "<li id='{0}' />", aModuleControl.Id)

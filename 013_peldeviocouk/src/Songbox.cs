@@ -13,13 +13,10 @@ using Peldevio;
 using Peldevio.Core;
 using CyreTro.Os;
 using CyreTro.Os.App;
-using CyreTro.Xen.Hardware;
-using CyreTro.Os.Platform;
 using CyreTro.Xen;
 using Environment = CyreTro.Xen.Environment;
 using AssemblyInfo = CyreTro.Xen.AssemblyInfo;
 using Peldevio.AppSupport;
-using Peldevio.Xapp;
 #endregion
 
 namespace peldevio.co.uk
@@ -97,7 +94,7 @@ namespace peldevio.co.uk
 
         public IApp Create(IAppHandler aContext)
         {
-            return new SongboxApp(aContext, iHelper, iMediatorAutoUpdate,
+            return new SongboxXapp(aContext, iHelper, iMediatorAutoUpdate,
                     kGitUri, kCompany, kCompanyUri, kProductUri, kAppPath, kIconPath,
                     kTitle, kSubtitle, kDescription, kHelpLink, kProductName, kVersion, 
                     iDefaultItunesLocation);
@@ -189,14 +186,7 @@ namespace peldevio.co.uk
             // exits at once.
             if (args.Length == 0)
             {
-                System.Windows.MessageBox.Show(
-                    "Cannot start Songbox directly - Songbox runs in the background as a windows service. \n" + 
-                    "To access the Songbox configuration interface, please download Peldevio Konfig and Songbox will appear in the device list.",
-                    "Songbox",
-                    System.Windows.MessageBoxButton.OK,
-                    System.Windows.MessageBoxImage.Asterisk);
-
-                System.Environment.Exit(0);
+                ShowMessage();
             }
 
             try
@@ -238,7 +228,7 @@ namespace peldevio.co.uk
             };
 
             UserLog.WriteLine("Songbox Started :-  AppPath: " + Environment.AppPath + ", DataPath: " + systemInfo.DataPath.FullName);
-            String systemDrive = Path.GetPathRoot(System.Environment.SystemDirectory);
+            String systemDrive = Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile));
             Console.WriteLine(systemDrive);
             string usersRoot = Path.Combine(systemDrive, "Users");
             // Windows versions before 6 keep profiles under Documents and Settings instead of
@@ -252,7 +242,6 @@ namespace peldevio.co.uk
             // creates.
             var appFactory = new Songbox(helper, mediatorAutoUpdate, ItunesLocation.GetItunesDefaultLocation(usersRoot));
             Framework os = new Framework(systemInfo.DataPath.FullName, Environment.AppPath, new Handler(ReportException));
-            bool disposed = false;
             try
             {
                 os.InstallFactory(appFactory);
@@ -272,37 +261,7 @@ namespace peldevio.co.uk
                 }
                 else
                 {
-                    System.Windows.Application application = new System.Windows.Application();
-
-                    // Logoff or shutdown of the user session also disposes the framework and ends
-                    // the message loop.
-                    application.SessionEnding += new System.Windows.SessionEndingCancelEventHandler((object s, System.Windows.SessionEndingCancelEventArgs e) =>
-                    {
-                        disposed = true;
-                        os.Dispose();
-                        System.Windows.Application.Current.Shutdown();
-                    });
-
-                    // In the interactive path the UI thread runs application.Run(), so the kill
-                    // signal is waited for on a background thread that cannot keep the process
-                    // alive.
-                    new Thread(delegate()
-                    {
-                        var hKillEvent = new EventWaitHandle(false, EventResetMode.ManualReset, kKillSignalName, out createdNew, GetWaitHandleSecurity());
-                        hKillEvent.WaitOne();
-
-                        disposed = true;
-                        os.Dispose();
-                        // Shutdown must run on the dispatcher thread, so it is queued there
-                        // instead of being called from this thread.
-                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-                        {
-                            System.Windows.Application.Current.Shutdown();
-                        }));
-                    })
-                    { IsBackground = true }.Start();
-
-                    application.Run();
+                    RunInteractive(os);
                 }
             }
             finally
@@ -314,6 +273,58 @@ namespace peldevio.co.uk
                     os.Dispose();
                 }
             }
+        }
+
+        // The WPF lines of Main stand in their own methods: Mono has no WPF and fails a whole method that names it,
+        // so only the no-argument and interactive paths, which call these, need it.
+        static bool disposed = false;
+
+        static void ShowMessage()
+        {
+            System.Windows.MessageBox.Show(
+                "Cannot start Songbox directly - Songbox runs in the background as a windows service. \n" + 
+                "To access the Songbox configuration interface, please download Peldevio Konfig and Songbox will appear in the device list.",
+                "Songbox",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Asterisk);
+
+            System.Environment.Exit(0);
+        }
+
+        static void RunInteractive(Framework os)
+        {
+            bool createdNew;
+            System.Windows.Application application = new System.Windows.Application();
+
+            // Logoff or shutdown of the user session also disposes the framework and ends
+            // the message loop.
+            application.SessionEnding += new System.Windows.SessionEndingCancelEventHandler((object s, System.Windows.SessionEndingCancelEventArgs e) =>
+            {
+                disposed = true;
+                os.Dispose();
+                System.Windows.Application.Current.Shutdown();
+            });
+
+            // In the interactive path the UI thread runs application.Run(), so the kill
+            // signal is waited for on a background thread that cannot keep the process
+            // alive.
+            new Thread(delegate()
+            {
+                var hKillEvent = new EventWaitHandle(false, EventResetMode.ManualReset, kKillSignalName, out createdNew, GetWaitHandleSecurity());
+                hKillEvent.WaitOne();
+
+                disposed = true;
+                os.Dispose();
+                // Shutdown must run on the dispatcher thread, so it is queued there
+                // instead of being called from this thread.
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    System.Windows.Application.Current.Shutdown();
+                }));
+            })
+            { IsBackground = true }.Start();
+
+            application.Run();
         }
 
         /// <summary>

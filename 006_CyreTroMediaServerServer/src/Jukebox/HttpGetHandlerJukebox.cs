@@ -78,7 +78,7 @@ namespace CyreTro.MediaServer.Server.Jukebox
 			// lang is set both as a plain attribute and as xml:lang, so HTML and XML readers each
 			// find it.
 			writer.WriteAttributeString("lang", "");
-			writer.WriteAttributeString("xml", "lang", "");
+			writer.WriteAttributeString("xml", "lang", null, "");
 
 			writer.WriteStartElement("head");
 			writer.WriteElementString("title", "Jukebox Index");
@@ -131,9 +131,8 @@ namespace CyreTro.MediaServer.Server.Jukebox
 		{
 			IEnumerable<IBrowsableDatum> tracks = iJukeboxCodeLookup.GetAlbumFromCode(aCode);
 
-			// A missing code does not give null, because GetAlbumFromCode returns a lazy sequence.
-			// An unknown code produces an empty playlist rather than a 404.
-			if (tracks == null)
+			// An unknown code has no tracks and gives a 404.
+			if (!tracks.Any())
 			{
 				return false;
 			}

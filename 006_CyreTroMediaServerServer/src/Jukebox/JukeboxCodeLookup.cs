@@ -20,7 +20,7 @@ namespace CyreTro.MediaServer.Server.Jukebox
         public IEnumerable<IJukeboxAlbum> GetAllAlbums()
         {
             // Lists one datum per distinct Album value, sorted by album artist and then by title.
-            var request = new Request(TagRealm.Persistent);
+            var request = new Request(TagRealm.Server);
             request.SetList(iTagManager.Audio.Album);
             request.AddSort(iTagManager.Audio.AlbumArtist);
             request.AddSort(iTagManager.Audio.AlbumTitle);
@@ -41,13 +41,13 @@ namespace CyreTro.MediaServer.Server.Jukebox
                 albumWithId.jukeboxCode,
                 GetAlbumFromCode(albumWithId.jukeboxCode),
                 new BrowsableContainer(
-                    id: "jukebox/" + albumWithId.jukeboxCode,
-                    parentId: "jukebox",
-                    updateId: 0,
-                    name: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.AlbumTitle),
-                    artist: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.AlbumArtist),
-                    description: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Description),
-                    artwork: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Artwork)))).ToList();
+                    aId: "jukebox/" + albumWithId.jukeboxCode,
+                    aParentId: "jukebox",
+                    aUpdateId: 0,
+                    aName: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.AlbumTitle),
+                    aArtist: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.AlbumArtist),
+                    aDescription: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Description),
+                    aArtwork: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Artwork)))).ToList();
 
             return albums;
         }
@@ -66,10 +66,10 @@ namespace CyreTro.MediaServer.Server.Jukebox
             // runs the query again.
             var tracks = response.Select((datum, i) => new BrowsableDatum
                 (
-                    id: parentId + "/" + (i + 1),
-                    parentId: parentId,
-                    updateId: updateId,
-                    metadata: datum.Metadata
+                    aId: parentId + "/" + (i + 1),
+                    aParentId: parentId,
+                    aUpdateId: updateId,
+                    aMetadata: datum.Metadata
                 ));
 
 

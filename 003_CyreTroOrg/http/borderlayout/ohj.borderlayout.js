@@ -1,0 +1,1 @@
+/* ohjborderlayout: not used by the settings page. */

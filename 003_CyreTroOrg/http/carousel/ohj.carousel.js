@@ -1,0 +1,1 @@
+/* ohjcarousel: not used by the settings page. */

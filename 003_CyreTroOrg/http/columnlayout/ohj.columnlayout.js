@@ -1,0 +1,1 @@
+/* ohjcolumnlayout: not used by the settings page. */

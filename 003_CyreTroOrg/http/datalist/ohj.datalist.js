@@ -1,0 +1,1 @@
+/* ohjdatalist: not used by the settings page. */

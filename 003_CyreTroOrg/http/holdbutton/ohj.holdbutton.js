@@ -1,0 +1,1 @@
+/* ohjholdbutton: not used by the settings page. */

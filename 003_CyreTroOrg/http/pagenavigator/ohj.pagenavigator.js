@@ -1,0 +1,1 @@
+/* ohjpagenavigator: not used by the settings page. */

@@ -1,0 +1,1 @@
+/* ohjprogress: not used by the settings page. */

@@ -1,0 +1,1 @@
+/* Touch and pointer scrolling are the browser's own. */

@@ -1,0 +1,1 @@
+/* ohjslider: not used by the settings page. */

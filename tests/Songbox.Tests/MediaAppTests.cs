@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CyreTro.MediaServer;
+using CyreTro.MediaServer.Server;
+using CyreTro.Os.App;
+using Xunit;
+
+namespace Songbox.Tests
+{
+    /// <summary>
+    /// Media apps read from a local bare repository made here: one app whose feed is a file:// XML with two
+    /// stations and a link to a second feed.
+    /// </summary>
+    public class MediaAppTests : IDisposable
+    {
+        private const string kXsl = @"<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>
+  <xsl:template match='/plugin'>
+    <plugin><name>Test Radio</name><period>0</period><description>d</description><link>http://127.0.0.1/</link>
+      <artwork>file:///nonexistent/logo.png</artwork><enabled>true</enabled><container>FEED</container></plugin>
+  </xsl:template>
+  <xsl:template match='/container'>
+    <xsl:variable name='doc' select='document(string(.))'/>
+    <container name='{$doc/stations/@title}'>
+      <xsl:for-each select='$doc/stations/station'>
+        <item><metadatum tag='a.title'><xsl:value-of select='@name'/></metadatum><metadatum tag='a.uri'><xsl:value-of select='@url'/></metadatum></item>
+      </xsl:for-each>
+      <xsl:for-each select='$doc/stations/folder'><container><xsl:value-of select='@href'/></container></xsl:for-each>
+    </container>
+  </xsl:template>
+</xsl:stylesheet>";
+
+        private readonly string iRoot;
+        private readonly WatchableThread iThread;
+        private readonly TagManager iTagManager;
+
+        public MediaAppTests()
+        {
+            iRoot = Path.Combine(Path.GetTempPath(), "mediaapps-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(iRoot, "src"));
+            File.WriteAllText(Path.Combine(iRoot, "feed.xml"), "<stations title='Test Stations'><station name='One' url='http://127.0.0.1:8000/one.mp3'/>"
+                + "<station name='Two' url='http://127.0.0.1:8000/two.mp3'/><folder href='file://" + iRoot + "/more.xml'/></stations>");
+            File.WriteAllText(Path.Combine(iRoot, "more.xml"), "<stations title='More Stations'><station name='Three' url='http://127.0.0.1:8000/three.mp3'/></stations>");
+            File.WriteAllText(Path.Combine(iRoot, "src", "testradio.xsl"), kXsl.Replace("FEED", "file://" + iRoot + "/feed.xml"));
+            Git("init -q -b master .");
+            Git("add testradio.xsl");
+            Git("-c user.name=t -c user.email=t@example.invalid commit -qm add");
+            Git("clone -q --bare . ../apps.git");
+            iThread = new WatchableThread(e => { });
+            iTagManager = new TagManager();
+        }
+
+        public void Dispose()
+        {
+            iThread.Dispose();
+            Directory.Delete(iRoot, true);
+        }
+
+        private void Git(string aArguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("git", aArguments);
+            info.WorkingDirectory = Path.Combine(iRoot, "src");
+            info.UseShellExecute = false;
+            using (Process process = Process.Start(info))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+
+        private MediaAppManager Create()
+        {
+            return new MediaAppManager(Path.Combine(iRoot, "data"), iThread, "file://" + iRoot + "/apps.git", iTagManager, null);
+        }
+
+        private static List<IBrowsableObject> WaitFor(Func<IEnumerable<IBrowsableObject>> aGet, Func<List<IBrowsableObject>, bool> aDone)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            for (;;)
+            {
+                IEnumerable<IBrowsableObject> value = aGet();
+                List<IBrowsableObject> list = value == null ? new List<IBrowsableObject>() : value.ToList();
+                if (aDone(list) || watch.ElapsedMilliseconds > 20000)
+                {
+                    return list;
+                }
+                Thread.Sleep(50);
+            }
+        }
+
+        private static string Local(IBrowsableObject aObject)
+        {
+            return aObject.Id.Substring("mediaapp/".Length);
+        }
+
+        private List<IBrowsableObject> WaitLoaded(MediaAppManager aManager)
+        {
+            return WaitFor(() => aManager.Children(null), l => l.Count == 1 && ((IBrowsableContainer)l[0]).Name == "Test Stations");
+        }
+
+        [Fact]
+        public void AppFromRepositoryIsBrowsable()
+        {
+            using (MediaAppManager manager = Create())
+            {
+                IBrowsableObject app = Assert.Single(WaitLoaded(manager));
+                Assert.Equal("Test Stations", ((IBrowsableContainer)app).Name);
+
+                List<IBrowsableObject> children = WaitFor(() => manager.Children(Local(app)),
+                    l => l.OfType<IBrowsableContainer>().Any(c => c.Name == "More Stations"));
+                Assert.Equal(new[] { "One", "Two" }, children.OfType<IBrowsableDatum>().Select(d => d.Metadata.First(m => m.Tag == iTagManager.Audio.Title).Value));
+                Assert.Equal("http://127.0.0.1:8000/one.mp3", children.OfType<IBrowsableDatum>().First().Metadata.First(m => m.Tag == iTagManager.Audio.Uri).Value);
+                IBrowsableContainer more = Assert.Single(children.OfType<IBrowsableContainer>());
+                Assert.Single(manager.Children(Local(more)).OfType<IBrowsableDatum>());
+            }
+        }
+
+        [Fact]
+        public void DisabledAppIsHidden()
+        {
+            using (MediaAppManager manager = Create())
+            {
+                Assert.Single(WaitLoaded(manager));
+                manager.SetMediaAppEnabled("testradio", false);
+                Assert.Empty(manager.Children(null));
+                Assert.Equal("enabled False", File.ReadAllText(Path.Combine(iRoot, "data", "MediaApps", "testradio", "settings")).Trim());
+            }
+        }
+
+        [Fact]
+        public void AppChangedInRepositoryIsReloaded()
+        {
+            using (MediaAppManager manager = Create())
+            {
+                Assert.Single(WaitLoaded(manager));
+                File.WriteAllText(Path.Combine(iRoot, "src", "testradio.xsl"), kXsl.Replace("FEED", "file://" + iRoot + "/more.xml"));
+                Git("-c user.name=t -c user.email=t@example.invalid commit -qam change");
+                Git("push -q ../apps.git master");
+                manager.RefreshMediaAppGit();
+
+                List<IBrowsableObject> apps = WaitFor(() => manager.Children(null), l => ((IBrowsableContainer)l[0]).Name == "More Stations");
+                Assert.Equal("More Stations", ((IBrowsableContainer)Assert.Single(apps)).Name);
+            }
+        }
+
+        [Fact]
+        public void AppRemovedFromRepositoryIsRemoved()
+        {
+            using (MediaAppManager manager = Create())
+            {
+                Assert.Single(WaitLoaded(manager));
+                Git("rm -q testradio.xsl");
+                Git("-c user.name=t -c user.email=t@example.invalid commit -qm remove");
+                Git("push -q ../apps.git master");
+                manager.RefreshMediaAppGit();
+
+                Assert.Empty(WaitFor(() => manager.Children(null), l => l.Count == 0));
+                Assert.False(Directory.Exists(Path.Combine(iRoot, "data", "MediaApps", "testradio")));
+            }
+        }
+    }
+}
