@@ -36,6 +36,12 @@ namespace CyreTro.MediaServer.Server
         {
             lock (iLock)
             {
+                // One log per process: a log still open is closed, so its file is not held.
+                if (iLogManager != null)
+                {
+                    iLogManager.Dispose();
+                }
+
                 iLogManager = new LogManager(aDataRoot);
                 iApp = aModel;
             }

@@ -38,12 +38,17 @@ namespace CyreTro.MediaServer.Server
         {
             IBrowseSession session = iBrowseHandler.CreateBrowseSession();
             object writeLock = new object();
+            bool closed = false;
 
+            // A change may be raised just after the connection ends; it is then not written.
             EventHandler<EventArgs> changed = (sender, args) =>
             {
                 lock (writeLock)
                 {
-                    aStream.WriteLineLf("changed", Encoding.UTF8);
+                    if (!closed)
+                    {
+                        aStream.WriteLineLf("changed", Encoding.UTF8);
+                    }
                 }
             };
 
@@ -55,6 +60,11 @@ namespace CyreTro.MediaServer.Server
             {
                 if (line == null)
                 {
+                    lock (writeLock)
+                    {
+                        closed = true;
+                    }
+
                     session.ContentsChanged -= changed;
                     session.Dispose();
                     aCallback();

@@ -38,11 +38,9 @@ namespace peldevio.co.uk
             {
                 lock(iLock)
                 {
-                    // Ordered by dictionary insertion rather than list order, so indices here need
-                    // not match iWatchableSubnetList, which Current uses.
-                    return iSubnets.Values
-                        .Where(s => s != null)
-                        .Select(s => s.Name)
+                    // In iWatchableSubnetList order, so an index here is an index for Current.
+                    return iWatchableSubnetList
+                        .Select(w => { ISubnetStatus s; return (iSubnets.TryGetValue(w.Id, out s) && s != null) ? s.Name : String.Empty; })
                         .ToArray();
                 }
             }

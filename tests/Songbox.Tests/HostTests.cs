@@ -96,6 +96,21 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void AppInAppsFolderIsLoadedAtStart()
+        {
+            string folder = Path.Combine(iRoot, "Apps", "songbox.tests.testappfactory");
+            Directory.CreateDirectory(folder);
+            File.Copy(typeof(TestAppFactory).Assembly.Location, Path.Combine(folder, "App.dll"));
+
+            using (Framework framework = CreateFramework())
+            {
+                framework.Open();
+                string page = new WebClient().DownloadString("http://127.0.0.1:" + framework.HttpPort + "/os/res/songbox.tests.testappfactory/index.html");
+                Assert.Contains("xappforms.open('songbox.tests.testappfactory')", page);
+            }
+        }
+
+        [Fact]
         public void InstallZipReturnsTheFactoryClass()
         {
             string package = Path.Combine(iRoot, "package");

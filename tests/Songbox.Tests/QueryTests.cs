@@ -213,6 +213,11 @@ namespace Songbox.Tests
                 Assert.Equal("location\tArtist", ReadAnswer(reader));
                 writer.WriteLine("home");
                 Assert.Equal("location", ReadAnswer(reader));
+
+                engine.AddBrowseChild("Composer", "audio by composer then sort title");
+                LibraryEngine.Wait(() => reader.ReadLine() == "changed");
+                writer.WriteLine("down Composer");
+                Assert.Equal("location\tComposer", ReadAnswer(reader));
             }
         }
 

@@ -141,10 +141,13 @@ namespace CyreTro.Os.App
             return items;
         }
 
+        /// <summary>
+        /// Called on the watchable thread, so a tick already queued finds it disposed.
+        /// </summary>
         public void Dispose()
         {
             iTimer.Dispose();
-            iWatchableThread.Execute(() => iDisposed = true);
+            iDisposed = true;
         }
     }
 
