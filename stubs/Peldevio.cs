@@ -39,11 +39,8 @@ namespace Peldevio.Core
 
     public class SystemInfo
     {
-        protected readonly IAssemblyInfo iAssemblyInfo;
-
         public SystemInfo(IAssemblyInfo aAssemblyInfo)
         {
-            iAssemblyInfo = aAssemblyInfo;
         }
     }
 
@@ -246,7 +243,7 @@ namespace Peldevio.Core
 
         public void Post(string aTitle, string aBody)
         {
-            string folder = UserLog.iPath == null ? Path.GetTempPath() : Path.GetDirectoryName(UserLog.iPath);
+            string folder = Path.GetDirectoryName(UserLog.iPath);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "DebugReport-" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt"), aTitle + System.Environment.NewLine + iDescription + System.Environment.NewLine + aBody);
         }
@@ -257,19 +254,16 @@ namespace Peldevio.Core
         public enum EState
         {
             NoUpdate,
-            Checking,
             UpdateAvailable,
             Failed
         }
 
-        public AutoUpdateModel(EState aState, string aVersion)
+        public AutoUpdateModel(EState aState)
         {
             State = aState;
-            Version = aVersion;
         }
 
         public EState State { get; private set; }
-        public string Version { get; private set; }
     }
 
     public interface IViewAutoUpdate
@@ -288,19 +282,19 @@ namespace Peldevio.Core
             string feed = aHelper.GetOption(aBeta ? "UpdateFeedBeta" : "UpdateFeed");
             if (string.IsNullOrEmpty(feed))
             {
-                return new AutoUpdateModel(AutoUpdateModel.EState.NoUpdate, null);
+                return new AutoUpdateModel(AutoUpdateModel.EState.NoUpdate);
             }
             try
             {
                 string path = feed.StartsWith("file://") ? new Uri(feed).LocalPath : feed;
                 Version newest = new Version(File.ReadAllText(path).Trim());
                 bool newer = newest > aHelper.AssemblyInfo.Version;
-                return new AutoUpdateModel(newer ? AutoUpdateModel.EState.UpdateAvailable : AutoUpdateModel.EState.NoUpdate, newest.ToString());
+                return new AutoUpdateModel(newer ? AutoUpdateModel.EState.UpdateAvailable : AutoUpdateModel.EState.NoUpdate);
             }
             catch (Exception e)
             {
                 UserLog.WriteLine("Update check failed: " + e.Message);
-                return new AutoUpdateModel(AutoUpdateModel.EState.Failed, null);
+                return new AutoUpdateModel(AutoUpdateModel.EState.Failed);
             }
         }
     }

@@ -244,6 +244,10 @@ namespace CyreTro.MediaServer.Server
 
             iBrowseNodeCacher = new BrowseNodeCacher(iQueryHandler);
 
+            // Created before the folder manager starts scanning, so the moderated folder callback
+            // can refresh it from the first signal.
+            iBrowseTreePrecacher = new BrowseTreePrecacher(iBrowseTree, iQueryHandler);
+
             iFolderScanner = new FolderScanner(iTagManager);
 
             iFolderAnalyser = new FolderAnalyser(iTagManager);
@@ -273,8 +277,6 @@ namespace CyreTro.MediaServer.Server
             iBrowsableSplitter.Add(iBrowsablePlaylists, iBrowsablePlaylists.Enabled);
             iBrowsableSplitter.Add(iItunesManager, iItunesManager.ItunesEnabled);
             iBrowsableCache = BrowsableCache.Create(iBrowsableSplitter);
-
-            iBrowseTreePrecacher = new BrowseTreePrecacher(iBrowseTree, iQueryHandler);
 
             iUpnpManager = new UpnpManager(iDataRoot, iWatchableThread, aManufacturer, aManufacturerUrl, aModel, aModelUrl);
             iHttpManager = new HttpManager(iDataRoot, iWatchableThread, iUpnpManager);

@@ -16,7 +16,7 @@ namespace CyreTro.MediaServer.Server
     /// </summary>
     public class TelnetServer : IDisposable
     {
-        private const uint kDefaultPort = 9112;
+        private const ushort kDefaultPort = 9112;
 
         private readonly ITelnetSessionFactory iFactory;
         private readonly TcpListener iListener;
@@ -33,10 +33,10 @@ namespace CyreTro.MediaServer.Server
 
             var settings = new WatchableSettingsFile(aWatchableThread, Path.Combine(folder, "settings"));
             var port = settings.AddSetting<ushort>("port",
-                (text) => { ushort p; return ushort.TryParse(text, out p) ? p : (ushort)kDefaultPort; },
+                (text) => { ushort p; return ushort.TryParse(text, out p) ? p : kDefaultPort; },
                 (p) => p.ToString(),
                 (p) => p,
-                () => (ushort)kDefaultPort);
+                () => kDefaultPort);
             settings.ReadSettings();
 
             iListener = new TcpListener(IPAddress.Loopback, port.CurrentValue);

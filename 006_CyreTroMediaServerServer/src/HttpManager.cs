@@ -114,7 +114,7 @@ namespace CyreTro.MediaServer.Server
             IAdapterAddress adapter = iAdapterAddressProvider.AdapterAddress.Value;
 
             var addresses = new List<IPAddress>() { IPAddress.Loopback };
-            if (adapter != null && adapter.Address != null && !IPAddress.IsLoopback(adapter.Address))
+            if (adapter.Address != null && !IPAddress.IsLoopback(adapter.Address))
             {
                 addresses.Add(adapter.Address);
             }

@@ -9,6 +9,8 @@ namespace CyreTro.MediaServer.Server
     /// </summary>
     internal class UpnpMetadataAudio
     {
+        private const string kAlbumArtworkFilename = "album.artworkfilename";
+
         private readonly List<IMetadatum> iMetadata;
 
         public UpnpMetadataAudio(IEnumerable<IMetadatum> aMetadata)
@@ -60,7 +62,5 @@ namespace CyreTro.MediaServer.Server
         /// An album gives an /artwork/ link only when it has an artwork file.
         /// </summary>
         public bool HasArtwork { get { return Artwork != null || (Album != null && Value(kAlbumArtworkFilename) != null); } }
-
-        private const string kAlbumArtworkFilename = "album.artworkfilename";
     }
 }

@@ -58,7 +58,8 @@ namespace CyreTro.MediaServer.Server
 
         public virtual string ParentId
         {
-            get { return iNodeHandler.CreateFullId(iNode.ParentId); }
+            // The home node is its own parent; null puts it under the root.
+            get { return iNode.ParentId == iNode.Id ? null : iNodeHandler.CreateFullId(iNode.ParentId); }
         }
 
         public uint UpdateId

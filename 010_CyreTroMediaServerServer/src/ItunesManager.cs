@@ -262,7 +262,7 @@ namespace CyreTro.MediaServer.Server
                     iUpdateId++;
                 }
                 ScheduleStatus();
-                EventHelper.SafeInvoke(iContentsChanged, this, EventArgs.Empty);
+                EventHelper.SafeInvoke(ContentsChanged, this, EventArgs.Empty);
             }
         }
 
@@ -330,7 +330,7 @@ namespace CyreTro.MediaServer.Server
             {
                 metadata.Add(new Metadatum(audio.Duration, (long.Parse(element.InnerText) / 1000).ToString()));
             }
-            if (aTrack.TryGetValue("Bit Rate", out element) && audio["bitrate"] != null)
+            if (aTrack.TryGetValue("Bit Rate", out element))
             {
                 metadata.Add(new Metadatum(audio["bitrate"], (long.Parse(element.InnerText) * 1000).ToString()));
             }
@@ -355,7 +355,7 @@ namespace CyreTro.MediaServer.Server
         private static void Add(List<IMetadatum> aMetadata, ITag aTag, Dictionary<string, XmlElement> aTrack, string aKey)
         {
             XmlElement element;
-            if (aTag != null && aTrack.TryGetValue(aKey, out element))
+            if (aTrack.TryGetValue(aKey, out element))
             {
                 aMetadata.Add(new Metadatum(aTag, element.InnerText));
             }
@@ -452,13 +452,7 @@ namespace CyreTro.MediaServer.Server
             }
         }
 
-        private EventHandler<EventArgs> iContentsChanged;
-
-        public event EventHandler<EventArgs> ContentsChanged
-        {
-            add { lock (iLock) { iContentsChanged += value; } }
-            remove { lock (iLock) { iContentsChanged -= value; } }
-        }
+        public event EventHandler<EventArgs> ContentsChanged;
 
         private BrowsableContainer CreateContainer(ItunesPlaylist aPlaylist)
         {

@@ -130,7 +130,6 @@ namespace CyreTro.Os
                 iHttpServer.Dispose();
             }
 
-            iXappManager.Dispose();
             iLogManager.Dispose();
             iUsers.Dispose();
             iHandler.Dispose();

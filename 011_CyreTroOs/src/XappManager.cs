@@ -18,7 +18,7 @@ namespace CyreTro.Os
     /// tab (/os/tab/...) the tab's opening, its queued scripts by long poll, its events and its
     /// closing. Tabs are created, get their events and are disposed on the watchable thread.
     /// </summary>
-    internal class XappManager : IXappManager, IDisposable
+    internal class XappManager : IXappManager
     {
         private const string kPage = "index.html";
         private const int kTabTimeoutMs = 60000;
@@ -40,7 +40,7 @@ namespace CyreTro.Os
         }
 
         /// <summary>
-        /// A raw xapp serves its own requests; it is only recorded.
+        /// No app here registers a raw xapp, so none is served.
         /// </summary>
         public void AddXapp(string aId, IXappRaw aXapp)
         {
@@ -158,22 +158,18 @@ namespace CyreTro.Os
             }
             else if (action == "rx") {
                 uint seq;
-                uint.TryParse(new Query(aEnvironment.Query ?? string.Empty)["seq"], out seq);
+                uint.TryParse(new Query(aEnvironment.Query)["seq"], out seq);
                 string reply = await found.Receive(seq);
                 aEnvironment.FlushSendJson(reply);
             }
             else if (action == "tx") {
-                TxEvent[] events;
-
-                using (MemoryStream body = new MemoryStream(Encoding.UTF8.GetBytes(ReadBody(aEnvironment)))) {
-                    events = (TxEvent[])new DataContractJsonSerializer(typeof(TxEvent[])).ReadObject(body);
-                }
+                TxEvent[] events = (TxEvent[])new DataContractJsonSerializer(typeof(TxEvent[])).ReadObject(aEnvironment.RequestBody);
 
                 foreach (TxEvent e in events) {
                     Dictionary<string, string> properties = new Dictionary<string, string>();
 
-                    foreach (string[] pair in e.Properties ?? new string[0][]) {
-                        properties[pair[0]] = pair.Length > 1 ? pair[1] : string.Empty;
+                    foreach (string[] pair in e.Properties) {
+                        properties[pair[0]] = pair[1];
                     }
 
                     iWatchableThread.Schedule(() => found.Dispatch(e.Id, e.Event, properties));
@@ -218,10 +214,7 @@ namespace CyreTro.Os
         private XappTab FindTab(string aId)
         {
             XappTab tab = null;
-
-            foreach (XappTab stale in Expire()) {
-                Close(stale);
-            }
+            CloseStale();
 
             lock (iLock) {
                 if (aId != null) {
@@ -232,20 +225,23 @@ namespace CyreTro.Os
             return tab;
         }
 
-        private List<XappTab> Expire()
+        private void CloseStale()
         {
+            List<XappTab> stale;
+
             lock (iLock) {
-                return iTabs.Values.Where(t => (DateTime.UtcNow - t.LastReceive).TotalMilliseconds > kTabTimeoutMs).ToList();
+                stale = iTabs.Values.Where(t => (DateTime.UtcNow - t.LastReceive).TotalMilliseconds > kTabTimeoutMs).ToList();
+            }
+
+            foreach (XappTab tab in stale) {
+                Close(tab);
             }
         }
 
         private XappTab Open(XappForms aXapp, string aQuery)
         {
             XappTab tab;
-
-            foreach (XappTab stale in Expire()) {
-                Close(stale);
-            }
+            CloseStale();
 
             lock (iLock) {
                 tab = new XappTab((++iNextTab).ToString(), aXapp.Id, iWatchableThread, new Query(aQuery), iCoreModule);
@@ -265,19 +261,6 @@ namespace CyreTro.Os
             }
 
             iWatchableThread.Execute(() => aTab.Dispose());
-        }
-
-        public void Dispose()
-        {
-            List<XappTab> tabs;
-
-            lock (iLock) {
-                tabs = iTabs.Values.ToList();
-            }
-
-            foreach (XappTab tab in tabs) {
-                Close(tab);
-            }
         }
 
         [DataContract]

@@ -151,11 +151,6 @@ namespace CyreTro.Os
             return iCoreModule.CreateContainer(this);
         }
 
-        public IContainerControl CreateList()
-        {
-            return iCoreModule.CreateList(this);
-        }
-
         public IContainerControl CreateListItem()
         {
             return iCoreModule.CreateListItem(this);
@@ -171,11 +166,6 @@ namespace CyreTro.Os
             return iCoreModule.CreateButton(this, aText);
         }
 
-        public ISwitchControl CreateSwitch(string aOn, string aOff, bool aValue)
-        {
-            return iCoreModule.CreateSwitch(this, aOn, aOff, aValue);
-        }
-
         public ILinkControl CreateLink(string aUri)
         {
             return iCoreModule.CreateLink(this, aUri);
@@ -186,24 +176,9 @@ namespace CyreTro.Os
             return iCoreModule.CreateImage(this, aUri);
         }
 
-        public IImageControl CreateBackgroundImage(string aUri)
-        {
-            return iCoreModule.CreateBackgroundImage(this, aUri);
-        }
-
         public ITextboxControl CreateTextbox()
         {
             return iCoreModule.CreateTextbox(this);
-        }
-
-        public ITextboxControl CreateTextbox(string aPlaceholder)
-        {
-            return iCoreModule.CreateTextbox(this, aPlaceholder);
-        }
-
-        public IDropdownControl CreateDropdown(IDictionary<string, string> aValues)
-        {
-            return iCoreModule.CreateDropdown(this, aValues);
         }
 
         /// <summary>

@@ -9,36 +9,51 @@ namespace peldevio.co.uk
     /// </summary>
     class TileContainer
     {
+        private readonly TabHandlers iHandlers;
         private readonly IContainerControl iContainer;
-        private readonly IImageControl iIcon;
         private readonly ILabelControl iTitle;
         private readonly ILabelControl iDescription;
         private readonly ITileView iView;
+        private IImageControl iIcon;
 
         public TileContainer(TabHandlers aHandlers, Tile aTile)
         {
+            iHandlers = aHandlers;
             iContainer = aHandlers.Handler.CreateContainer().WithClass("tile");
 
-            iIcon = aHandlers.Handler.CreateImage(aTile.IconUri ?? string.Empty).WithClass("tile-icon");
-            iIcon.Visible = aTile.IconUri != null;
-            if (aTile.IconNavigationLink != null)
-            {
-                var link = aHandlers.Handler.CreateLink(aTile.IconNavigationLink);
-                link.Add(iIcon);
-                iContainer.Add(link);
-            }
-            else
-            {
-                iContainer.Add(iIcon);
-            }
-
-            iTitle = aHandlers.Handler.CreateLabel(aTile.Title ?? string.Empty).WithClass("tile-title");
-            iDescription = aHandlers.Handler.CreateLabel(aTile.Description ?? string.Empty).WithClass("tile-description");
+            // Labels are made empty and given their text through Text, which the page shows as text, not markup.
+            iTitle = aHandlers.Handler.CreateLabel(string.Empty).WithClass("tile-title");
+            iTitle.Text = aTile.Title ?? string.Empty;
+            iDescription = aHandlers.Handler.CreateLabel(string.Empty).WithClass("tile-description");
+            iDescription.Text = aTile.Description ?? string.Empty;
             iContainer.Add(iTitle);
             iContainer.Add(iDescription);
 
+            if (aTile.IconUri != null)
+            {
+                AddIcon(aTile);
+            }
+
             iView = aTile.CreateView(aHandlers);
             iContainer.Add(iView.Container);
+        }
+
+        /// <summary>
+        /// Puts the icon first in the tile, inside a link when the tile has a navigation link.
+        /// </summary>
+        private void AddIcon(Tile aTile)
+        {
+            iIcon = iHandlers.Handler.CreateImage(aTile.IconUri).WithClass("tile-icon");
+            if (aTile.IconNavigationLink != null)
+            {
+                var link = iHandlers.Handler.CreateLink(aTile.IconNavigationLink);
+                link.Add(iIcon);
+                iContainer.Insert(link, 0);
+            }
+            else
+            {
+                iContainer.Insert(iIcon, 0);
+            }
         }
 
         public IContainerControl Container
@@ -56,10 +71,16 @@ namespace peldevio.co.uk
             {
                 iDescription.Text = aTile.Description ?? string.Empty;
             }
-            if (aTile.IconUri != aPrevious.IconUri)
+            if (aTile.IconUri != aPrevious.IconUri && aTile.IconUri != null)
             {
-                iIcon.Uri = aTile.IconUri ?? string.Empty;
-                iIcon.Visible = aTile.IconUri != null;
+                if (iIcon == null)
+                {
+                    AddIcon(aTile);
+                }
+                else
+                {
+                    iIcon.Uri = aTile.IconUri;
+                }
             }
             iView.Update(aTile, aPrevious);
         }

@@ -47,6 +47,8 @@ namespace Songbox.Tests
         public void Dispose() { }
     }
 
+    // Every test class that opens a Framework (fixed port) joins this collection, so they never run at once.
+    [Collection("Framework")]
     public class HostTests : IDisposable
     {
         private readonly string iRoot;

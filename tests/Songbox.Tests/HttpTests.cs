@@ -72,8 +72,13 @@ namespace Songbox.Tests
             string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             try
             {
+                // Files older than three days and names that are not dates go when the log opens.
+                Directory.CreateDirectory(Path.Combine(root, "Log"));
+                File.WriteAllText(Path.Combine(root, "Log", "2000-01-01"), "");
+                File.WriteAllText(Path.Combine(root, "Log", "notes"), "");
                 using (LogManager log = new LogManager(root))
                 {
+                    Assert.Single(Directory.GetFiles(Path.Combine(root, "Log")));
                     DateTime now = DateTime.Now;
                     // The second line of a multi-line message is not an entry of its own.
                     new LogHandler(log, "app").LogWarning("Scan", "first line\nsecond");

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CyreTro.MediaServer;
 using CyreTro.MediaServer.Server;
 using CyreTro.Os.App;
@@ -78,17 +77,9 @@ namespace Songbox.Tests
 
         private static List<IBrowsableObject> WaitFor(Func<IEnumerable<IBrowsableObject>> aGet, Func<List<IBrowsableObject>, bool> aDone)
         {
-            Stopwatch watch = Stopwatch.StartNew();
-            for (;;)
-            {
-                IEnumerable<IBrowsableObject> value = aGet();
-                List<IBrowsableObject> list = value == null ? new List<IBrowsableObject>() : value.ToList();
-                if (aDone(list) || watch.ElapsedMilliseconds > 20000)
-                {
-                    return list;
-                }
-                Thread.Sleep(50);
-            }
+            Func<List<IBrowsableObject>> list = () => (aGet() ?? new IBrowsableObject[0]).ToList();
+            LibraryEngine.Wait(() => aDone(list()));
+            return list();
         }
 
         private static string Local(IBrowsableObject aObject)

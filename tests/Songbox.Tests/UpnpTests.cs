@@ -120,6 +120,7 @@ namespace Songbox.Tests
 
             XElement root = cp.Browse("0", "BrowseDirectChildren");
             Assert.Equal(new[] { "Artist", "Album", "Genre", "Year", "Classical", "Media Apps", "Playlists" }, root.Elements().Select(e => e.Element(ControlPoint.kDc + "title").Value));
+            Assert.All(root.Elements(), e => Assert.Equal("0", e.Attribute("parentID").Value));
 
             XElement albums = cp.Browse(ControlPoint.Titled(root, "Album").Attribute("id").Value, "BrowseDirectChildren");
             XElement tracks = cp.Browse(ControlPoint.Titled(albums, "First").Attribute("id").Value, "BrowseDirectChildren");

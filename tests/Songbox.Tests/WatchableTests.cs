@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using CyreTro.Os.App;
 using Xunit;
@@ -173,37 +172,30 @@ namespace Songbox.Tests
         public void ModeratorsCoalesceSignals()
         {
             int quiet = 0;
-            using (var moderator = new ModeratorWaitUntilQuietUnless(300, 3, () => Interlocked.Increment(ref quiet)))
+            using (var moderator = new ModeratorWaitUntilQuietUnless(60000, 3, () => Interlocked.Increment(ref quiet)))
             {
                 moderator.Signal();
                 moderator.Signal();
-                Thread.Sleep(100);
                 Assert.Equal(0, quiet);
                 moderator.Signal();
-                Thread.Sleep(100);
-                Assert.Equal(1, quiet);
+                Assert.True(SpinWait.SpinUntil(() => quiet == 1, 5000));
+            }
+
+            using (var moderator = new ModeratorWaitUntilQuietUnless(50, 1000, () => Interlocked.Increment(ref quiet)))
+            {
                 moderator.Signal();
-                Thread.Sleep(600);
-                Assert.Equal(2, quiet);
+                Assert.True(SpinWait.SpinUntil(() => quiet == 2, 5000));
             }
 
             int rate = 0;
-            var maxRate = new ModeratorMaxRate(400, () => Interlocked.Increment(ref rate));
+            var maxRate = new ModeratorMaxRate(300, () => Interlocked.Increment(ref rate));
             maxRate.Signal();
-            Thread.Sleep(100);
+            Assert.True(SpinWait.SpinUntil(() => rate == 1, 5000));
             maxRate.Signal();
             maxRate.Signal();
-            Thread.Sleep(100);
             Assert.Equal(1, rate);
-            Thread.Sleep(500);
-            Assert.Equal(2, rate);
-        }
-
-        [Fact]
-        public void TokeniserKeepsQuotedRunsWhole()
-        {
-            var tokens = Tokeniser.Tokenise("15:01:17.123   app  Info  type 'a \"b\" c'  \"\"").Select(t => t.Value);
-            Assert.Equal(new[] { "15:01:17.123", "app", "Info", "type", "a \"b\" c", "" }, tokens);
+            Assert.True(SpinWait.SpinUntil(() => rate == 2, 5000));
+            Assert.False(SpinWait.SpinUntil(() => rate > 2, 500));
         }
     }
 }

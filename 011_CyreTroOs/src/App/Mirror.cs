@@ -38,7 +38,7 @@ namespace CyreTro.Os.App
 
         public void Open()
         {
-            iWatchable.WatchableThread.Execute(() => iWatchable.AddWatcher(this));
+            iWatchable.AddWatcher(this);
         }
 
         public IEnumerable<T> Value
@@ -103,7 +103,7 @@ namespace CyreTro.Os.App
 
         public void Dispose()
         {
-            iWatchable.WatchableThread.Execute(() => iWatchable.RemoveWatcher(this));
+            iWatchable.RemoveWatcher(this);
         }
     }
 }

@@ -54,17 +54,12 @@ namespace CyreTro.Os.App
         void Eval(string aJavascript);
         void SetRoot(IBasicControl aControl);
         IContainerControl CreateContainer();
-        IContainerControl CreateList();
         IContainerControl CreateListItem();
         ILabelControl CreateLabel(string aText);
         IButtonControl CreateButton(string aText);
-        ISwitchControl CreateSwitch(string aOn, string aOff, bool aValue);
         ILinkControl CreateLink(string aUri);
         IImageControl CreateImage(string aUri);
-        IImageControl CreateBackgroundImage(string aUri);
         ITextboxControl CreateTextbox();
-        ITextboxControl CreateTextbox(string aPlaceholder);
-        IDropdownControl CreateDropdown(IDictionary<string, string> aValues);
     }
 
     /// <summary>

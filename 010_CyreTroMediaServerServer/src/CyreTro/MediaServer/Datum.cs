@@ -65,17 +65,13 @@ namespace CyreTro.MediaServer
 
     public class Datum : IDatum
     {
-        private readonly TagRealm iRealm;
         private readonly List<IMetadatum> iMetadata = new List<IMetadatum>();
 
+        /// <summary>
+        /// Nothing reads the realm back, so it is not kept.
+        /// </summary>
         public Datum(TagRealm aRealm)
         {
-            iRealm = aRealm;
-        }
-
-        public TagRealm Realm
-        {
-            get { return iRealm; }
         }
 
         public IEnumerable<IMetadatum> Metadata
