@@ -25,7 +25,7 @@ namespace CyreTro.MediaServer.Server
 
             var audioAlbums = audio
                 .GroupBy(item => item.First().First(iTagManager.Audio.AlbumTitle).Value)
-                .Select(group => (IAnalysedAudioAlbum)new AnalysedAlbumAudio(group.Key, group, images, iTagManager))
+                .Select(group => (IAnalysedAudioAlbum)new AnalysedAlbumAudio(group.Key, group, images.Count > 0 ? images : EmbeddedArtwork(group), iTagManager))
                 .ToList();
 
             var videoAlbums = new List<IAnalysedVideoAlbum>();
@@ -41,6 +41,14 @@ namespace CyreTro.MediaServer.Server
             }
 
             return new AnalysedFolder(audioAlbums, videoAlbums, imageAlbums, aContents.Playlists);
+        }
+
+        /// <summary>
+        /// With no image in the folder, the first track with an embedded picture is the artwork.
+        /// </summary>
+        private IEnumerable<IFolderItem> EmbeddedArtwork(IEnumerable<IFolderItem> aTracks)
+        {
+            return aTracks.Where(item => item.First().Contains(iTagManager.Audio.AlbumArtworkFilename)).Take(1).ToList();
         }
 
         private List<IFolderItem> OfType(IFolderContents aContents, string aType)

@@ -6,7 +6,8 @@ namespace CyreTro.MediaServer.Server
 {
     /// <summary>
     /// Serves an image as it is, or scaled so that its longer side is at most the query's
-    /// "size=n"; size 0 or no size gives the original.
+    /// "size=n"; size 0 or no size gives the original. A missing or empty file (a failed
+    /// download) gives null.
     /// </summary>
     public class ImageResourceLocator : IImageResourceLocator
     {
@@ -19,6 +20,17 @@ namespace CyreTro.MediaServer.Server
 
         public IHttpResource Find(string aFilename, string aQuery)
         {
+            if (!System.IO.File.Exists(aFilename) || new System.IO.FileInfo(aFilename).Length == 0)
+            {
+                return null;
+            }
+
+            byte[] picture = EmbeddedPicture(aFilename);
+            if (picture != null)
+            {
+                return Find(picture, aQuery);
+            }
+
             uint size = Size(aQuery);
             if (size == 0)
             {
@@ -39,6 +51,28 @@ namespace CyreTro.MediaServer.Server
 
             IImageFile image = iImageAnalyser.ResizeImageFile(aFileData, size);
             return new HttpResourceBuffer(image.MimeType, image.Data);
+        }
+
+        /// <summary>
+        /// The first picture embedded in an audio file's tags, or null.
+        /// </summary>
+        private static byte[] EmbeddedPicture(string aFilename)
+        {
+            try
+            {
+                using (TagLib.File file = TagLib.File.Create(aFilename))
+                {
+                    return file.Tag.Pictures.Length > 0 ? file.Tag.Pictures[0].Data.Data : null;
+                }
+            }
+            catch (TagLib.UnsupportedFormatException)
+            {
+                return null;
+            }
+            catch (TagLib.CorruptFileException)
+            {
+                return null;
+            }
         }
 
         private static uint Size(string aQuery)

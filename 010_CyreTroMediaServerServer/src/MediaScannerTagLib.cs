@@ -90,6 +90,12 @@ namespace CyreTro.MediaServer.Server
             Add(aDatum, "channels", (uint)properties.AudioChannels);
             Add(aDatum, "bitdepth", (uint)properties.BitsPerSample);
             Add(aDatum, "codec", Codec(aFile));
+
+            // A file with an embedded picture names itself as candidate album artwork.
+            if (tag.Pictures.Length > 0)
+            {
+                Add(aDatum, "album.artworkfilename", aFileInfo.FullName);
+            }
         }
 
         private static string Codec(TagLib.File aFile)

@@ -15,7 +15,8 @@ namespace Songbox.Tests
 {
     /// <summary>
     /// The folder pipeline as Engine.cs joins it, over a temporary Music folder: "Band - First" with
-    /// two tagged WAV tracks, a 400x300 cover.png and best.m3u; a loose untagged track in Music.
+    /// two tagged WAV tracks, a 400x300 cover.png and best.m3u; a loose track in Music, untagged but
+    /// for an embedded picture.
     /// </summary>
     internal sealed class FolderLibrary : IDisposable
     {
@@ -36,8 +37,11 @@ namespace Songbox.Tests
             Wav(Path.Combine(Album, "b.wav"), "Two", "First", 2);
             Wav(Path.Combine(Music, "loose.wav"), null, null, 0);
             using (var cover = new Bitmap(400, 300))
+            using (var file = TagLib.File.Create(Path.Combine(Music, "loose.wav")))
             {
                 cover.Save(Path.Combine(Album, "cover.png"), ImageFormat.Png);
+                file.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(Path.Combine(Album, "cover.png")) };
+                file.Save();
             }
             File.WriteAllText(Path.Combine(Album, "best.m3u"), "#EXTM3U\n#EXTINF:123,Band - One\na.wav\nb.wav\n");
 
@@ -127,9 +131,12 @@ namespace Songbox.Tests
             Assert.Equal(Path.Combine(iLibrary.Album, "cover.png"), iLibrary.Value(one, "album.artworkfilename"));
             Assert.Equal(iLibrary.Value(one, "album"), iLibrary.Value(iLibrary.Track("Two"), "album"));
 
-            // The untagged track is put in an album named after its folder.
+            // The untagged track is put in an album named after its folder, its embedded picture the artwork.
             IDatum loose = iLibrary.Items(TagRealm.Server).Single(d => iLibrary.Value(d, "album.title") == "Music");
             Assert.NotEqual(iLibrary.Value(one, "album"), iLibrary.Value(loose, "album"));
+            string art = iLibrary.Value(loose, "album.artworkfilename");
+            Assert.Equal(Path.Combine(iLibrary.Music, "loose.wav"), art);
+            Assert.Equal("image/png", new ImageResourceLocator(new ImageAnalyser(a => a())).Find(art, null).MimeType);
 
             IDatum entry = iLibrary.Items(TagRealm.Playlist).Single(d => d.First(iLibrary.Tags.Playlist.Duration) != null);
             Assert.Equal("best", entry.First(iLibrary.Tags.Playlist.PlaylistTitle).Value);

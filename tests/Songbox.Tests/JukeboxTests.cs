@@ -39,10 +39,14 @@ namespace Songbox.Tests
             var albums = Codes();
             Assert.Equal(new[] { "100", "101", "102" }, albums.Values.OrderBy(c => c));
 
-            XElement first = XElement.Parse(ControlPoint.Get(Url(albums["First"] + ".dpl")));
-            var titles = first.Elements(kPlaylist + "Track").Select(t => t.Descendants(ControlPoint.kDc + "title").Single().Value);
-            Assert.Equal(new[] { "Blue Song", "Red Song" }, titles.OrderBy(t => t));
-            Assert.All(first.Descendants(ControlPoint.kDidl + "res"), r => Assert.StartsWith("http://127.0.0.1:" + iHost.Engine.HttpPort.Value + "/audio/", r.Value));
+            var tracks = new Dictionary<string, string[]> { { "First", new[] { "Blue Song", "Red Song" } }, { "Cat Album", new[] { "Purr" } }, { "Mix", new[] { "Green", "Yellow" } } };
+            foreach (var album in albums)
+            {
+                XElement playlist = XElement.Parse(ControlPoint.Get(Url(album.Value + ".dpl")));
+                var titles = playlist.Elements(kPlaylist + "Track").Select(t => t.Descendants(ControlPoint.kDc + "title").Single().Value);
+                Assert.Equal(tracks[album.Key], titles.OrderBy(t => t));
+                Assert.All(playlist.Descendants(ControlPoint.kDidl + "res"), r => Assert.StartsWith("http://127.0.0.1:" + iHost.Engine.HttpPort.Value + "/audio/", r.Value));
+            }
 
             var e = Assert.Throws<WebException>(() => ControlPoint.Get(Url("999.dpl")));
             Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);

@@ -43,7 +43,9 @@ namespace Songbox.Tests
             File.WriteAllText(Path.Combine(iRoot, "feed.xml"), "<stations title='Test Stations'><station name='One' url='http://127.0.0.1:8000/one.mp3'/>"
                 + "<station name='Two' url='http://127.0.0.1:8000/two.mp3'/><folder href='file://" + iRoot + "/more.xml'/></stations>");
             File.WriteAllText(Path.Combine(iRoot, "more.xml"), "<stations title='More Stations'><station name='Three' url='http://127.0.0.1:8000/three.mp3'/></stations>");
-            File.WriteAllText(Path.Combine(iRoot, "src", "testradio.xsl"), kXsl.Replace("FEED", "file://" + iRoot + "/feed.xml"));
+            File.WriteAllBytes(Path.Combine(iRoot, "logo.png"), Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            File.WriteAllText(Path.Combine(iRoot, "src", "testradio.xsl"), kXsl.Replace("FEED", "file://" + iRoot + "/feed.xml").Replace("file:///nonexistent", "file://" + iRoot));
             Git("init -q -b master .");
             Git("add testradio.xsl");
             Git("-c user.name=t -c user.email=t@example.invalid commit -qm add");
@@ -72,7 +74,7 @@ namespace Songbox.Tests
 
         private MediaAppManager Create()
         {
-            return new MediaAppManager(Path.Combine(iRoot, "data"), iThread, "file://" + iRoot + "/apps.git", iTagManager, null);
+            return new MediaAppManager(Path.Combine(iRoot, "data"), iThread, "file://" + iRoot + "/apps.git", iTagManager, new ImageResourceLocator(new ImageAnalyser(a => a())));
         }
 
         private static List<IBrowsableObject> WaitFor(Func<IEnumerable<IBrowsableObject>> aGet, Func<List<IBrowsableObject>, bool> aDone)
@@ -106,6 +108,8 @@ namespace Songbox.Tests
                 Assert.Equal("http://127.0.0.1:8000/one.mp3", children.OfType<IBrowsableDatum>().First().Metadata.First(m => m.Tag == iTagManager.Audio.Uri).Value);
                 IBrowsableContainer more = Assert.Single(children.OfType<IBrowsableContainer>());
                 Assert.Single(manager.Children(Local(more)).OfType<IBrowsableDatum>());
+                // Artwork that was never cached falls back to the app's own.
+                Assert.Equal(70u, manager.Find(new[] { "testradio", "unknown" }, "size=0").Bytes);
             }
         }
 

@@ -343,10 +343,17 @@ namespace Songbox.Tests
             }
         }
 
+        private bool Scanned(string aText)
+        {
+            return (iHost.Engine.ItunesStatus.Value.LastScan ?? string.Empty).Contains(aText);
+        }
+
         [Fact]
-        public void ItunesTakesAChosenLibraryFileThenTheDefault()
+        public void ItunesTakesAChosenLibraryFileThenTheDefaultAndRefreshes()
         {
             string library = Path.Combine(iHost.Root, "Other", "library.xml");
+            // Enabling what is already on (as the shell's "it enable" may) must not end the program.
+            iHost.Framework.Execute(() => { iHost.Engine.SetItunesEnabled(true); iHost.Engine.SetItunesEnabled(true); });
             using (var tab = new PageTab(iHost.AppId))
             {
                 Open(tab, "iTunes");
@@ -356,15 +363,31 @@ namespace Songbox.Tests
 
                 tab.Send(tab.Classed("itunes-defaultbutton"), "click");
                 Wait(() => iHost.Engine.ItunesStatus.Value.Location == iHost.Engine.ItunesDefaultLocation);
+
+                // The default file is missing; once it is made (nothing watches its folder), only the refresh button reads it.
+                Wait(() => Scanned("Could not find"));
+                Directory.CreateDirectory(Path.GetDirectoryName(iHost.Engine.ItunesDefaultLocation));
+                File.WriteAllText(iHost.Engine.ItunesDefaultLocation, "<plist><dict><key>Tracks</key><dict/><key>Playlists</key><array/></dict></plist>");
+                tab.Send(tab.Classed("itunes-refreshbutton"), "click");
+                Wait(() => Scanned(": 0 tracks, 0 playlists"));
             }
         }
 
         [Fact]
-        public void MediaAppTileSwitchesTheAppOff()
+        public void MediaAppTileLinksRefreshesAndSwitchesTheAppOff()
         {
+            bool refreshing = false;
+            IDisposable watcher = null;
             using (var tab = new PageTab(iHost.AppId))
             {
-                tab.Send(tab.IdAfter(tab.Label("Test Radio"), "id='(\\d+)' data-ohj='ohjswitch'"), "toggle", "value", "false");
+                string label = tab.Label("Test Radio");
+                tab.WaitFor("href='http://127.0.0.1/'");
+                iHost.Framework.Execute(() => watcher = iHost.Engine.MediaApps.Values.Single().CreateWatcher(null, (v, p) => refreshing |= v.IsQueued || v.IsRefreshing));
+                tab.Send(tab.IdAfter(label, "\\$\\('#(\\d+)'\\)\\.addClass\\(\"tile-refreshbutton\"\\)"), "click");
+                Wait(() => refreshing);
+                iHost.Framework.Execute(() => watcher.Dispose());
+
+                tab.Send(tab.IdAfter(label, "id='(\\d+)' data-ohj='ohjswitch'"), "toggle", "value", "false");
                 Wait(() => !iHost.Engine.MediaApps.Values.Single().Value.IsEnabled);
             }
         }

@@ -77,13 +77,18 @@ namespace CyreTro.Os.App
         }
 
         /// <summary>
-        /// Sets the value and calls ItemUpdate(id, new, previous) on each watcher.
+        /// Sets the value and, when it differs from the one before, calls ItemUpdate(id, new, previous) on each
+        /// watcher.
         /// </summary>
         public void Update(T aValue)
         {
             iWatchableThread.Execute(() =>
             {
                 T previous = iValue;
+                if (EqualityComparer<T>.Default.Equals(previous, aValue))
+                {
+                    return;
+                }
                 iValue = aValue;
 
                 foreach (IWatcher<T> watcher in iWatchers.ToArray())
