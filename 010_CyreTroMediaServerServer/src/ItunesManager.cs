@@ -76,6 +76,7 @@ namespace CyreTro.MediaServer.Server
     public class ItunesManager : IItunesManager, IBrowsable, IHttpResourceLocator, IDisposable
     {
         private const string kId = "itunes";
+        private const int kCheckIntervalMs = 1000;
 
         private readonly string iDefaultLocation;
         private readonly ITagManager iTagManager;
@@ -87,7 +88,7 @@ namespace CyreTro.MediaServer.Server
         private readonly AutoResetEvent iRefresh;
         private readonly Thread iThread;
 
-        private FileSystemWatcher iFileWatcher;
+        private DateTime iLastWrite;
         private string iLocation;
         private string iLastScan;
         private bool iRefreshing;
@@ -121,7 +122,6 @@ namespace CyreTro.MediaServer.Server
             iStatus = new Watchable<IItunesStatus>(aWatchableThread, kId, new ItunesStatus(false, null, iLocation));
 
             iRefresh = new AutoResetEvent(iEnabled.Value);
-            WatchLocked();
             iThread = new Thread(Run);
             iThread.IsBackground = true;
             iThread.Name = "Itunes";
@@ -162,7 +162,6 @@ namespace CyreTro.MediaServer.Server
             {
                 iLocation = aValue;
                 iSettings["location"] = aValue;
-                WatchLocked();
             }
             ScheduleStatus();
             RefreshItunes();
@@ -174,36 +173,6 @@ namespace CyreTro.MediaServer.Server
             {
                 iRefresh.Set();
             }
-        }
-
-        /// <summary>
-        /// Watches the library file, so that a change to it refreshes the library; nothing is watched while its
-        /// folder does not exist.
-        /// </summary>
-        private void WatchLocked()
-        {
-            if (iFileWatcher != null)
-            {
-                iFileWatcher.Dispose();
-                iFileWatcher = null;
-            }
-            try
-            {
-                iFileWatcher = new FileSystemWatcher(Path.GetDirectoryName(iLocation), Path.GetFileName(iLocation));
-                iFileWatcher.Changed += FileChanged;
-                iFileWatcher.Created += FileChanged;
-                iFileWatcher.Renamed += FileChanged;
-                iFileWatcher.EnableRaisingEvents = true;
-            }
-            catch (Exception)
-            {
-                iFileWatcher = null;
-            }
-        }
-
-        private void FileChanged(object aSender, FileSystemEventArgs aArgs)
-        {
-            RefreshItunes();
         }
 
         /// <summary>
@@ -224,7 +193,8 @@ namespace CyreTro.MediaServer.Server
         {
             for (;;)
             {
-                iRefresh.WaitOne();
+                // Besides each request, the file is checked once a second and read again when it has changed.
+                bool requested = iRefresh.WaitOne(kCheckIntervalMs);
                 string location;
                 lock (iLock)
                 {
@@ -233,6 +203,11 @@ namespace CyreTro.MediaServer.Server
                         return;
                     }
                     location = iLocation;
+                    if (!requested && !(iEnabled.Value && File.GetLastWriteTimeUtc(location) != iLastWrite))
+                    {
+                        continue;
+                    }
+                    iLastWrite = File.GetLastWriteTimeUtc(location);
                     iRefreshing = true;
                 }
                 ScheduleStatus();
@@ -499,11 +474,6 @@ namespace CyreTro.MediaServer.Server
             lock (iLock)
             {
                 iDisposed = true;
-                if (iFileWatcher != null)
-                {
-                    iFileWatcher.Dispose();
-                    iFileWatcher = null;
-                }
             }
             iRefresh.Set();
             iThread.Join();
