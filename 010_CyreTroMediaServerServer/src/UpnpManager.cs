@@ -13,8 +13,8 @@ namespace CyreTro.MediaServer.Server
     /// <summary>
     /// Lists this machine's IPv4 subnets, keeps the chosen one in &lt;dataRoot&gt;/UpnpManager/settings
     /// and publishes the address this machine has on it. With no choice, or a choice that is not
-    /// present, the loopback subnet is used. The list follows network address changes. All changes
-    /// run on the watchable thread.
+    /// present, the loopback subnet is used. The list is read at start and when a subnet is chosen.
+    /// All changes run on the watchable thread.
     /// </summary>
     public class UpnpManager : IUpnpManager, IAdapterAddressProvider, IDisposable
     {
@@ -36,7 +36,6 @@ namespace CyreTro.MediaServer.Server
             iSubnets = new Dictionary<string, Watchable<ISubnetStatus>>();
             iAdapterAddress = new Watchable<IAdapterAddress>(aWatchableThread, "adapter-address", new Adapter(null));
             iWatchableThread.Execute(Refresh);
-            NetworkChange.NetworkAddressChanged += NetworkAddressChanged;
         }
 
         public IWatchableOrdered<IWatchable<ISubnetStatus>> UpnpSubnets
@@ -59,11 +58,6 @@ namespace CyreTro.MediaServer.Server
                 iSettings["subnet"] = aId;
                 Refresh();
             });
-        }
-
-        private void NetworkAddressChanged(object aSender, EventArgs aArgs)
-        {
-            iWatchableThread.Execute(Refresh);
         }
 
         private void Refresh()
@@ -130,7 +124,6 @@ namespace CyreTro.MediaServer.Server
 
         public void Dispose()
         {
-            NetworkChange.NetworkAddressChanged -= NetworkAddressChanged;
             iUpnpSubnets.Dispose();
             foreach (Watchable<ISubnetStatus> watchable in iSubnets.Values)
             {
