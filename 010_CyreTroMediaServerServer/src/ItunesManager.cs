@@ -458,15 +458,7 @@ namespace CyreTro.MediaServer.Server
             {
                 return null;
             }
-            switch (GetCodec(path))
-            {
-                case "mp3":
-                    return new HttpResourceFile("audio/x-mpeg", path);
-                case "flac":
-                    return new HttpResourceFile("audio/x-flac", path);
-                default:
-                    return new HttpResourceFile(null, path);
-            }
+            return new HttpResourceFile(ResourceLocatorAudio.GetAudioMimeType(GetCodec(path)), path);
         }
 
         public void Dispose()

@@ -104,7 +104,7 @@ namespace CyreTro.MediaServer.Server
             return null;
         }
 
-        private string GetAudioMimeType(string aCodec)
+        internal static string GetAudioMimeType(string aCodec)
         {
             switch (aCodec)
             {
