@@ -16,6 +16,30 @@ namespace CyreTro.MediaServer.Server
     /// </summary>
     public class TelnetServer : IDisposable
     {
+        /// <summary>
+        /// A connection's stream that drops a write once the client has closed the connection: a
+        /// session may write on the watchable thread, where the exception would reach the host's
+        /// error handler. The session ends when its read sees the connection end.
+        /// </summary>
+        private class SessionStream : NetworkStream
+        {
+            public SessionStream(Socket aSocket)
+                : base(aSocket)
+            {
+            }
+
+            public override void Write(byte[] aBuffer, int aOffset, int aSize)
+            {
+                try
+                {
+                    base.Write(aBuffer, aOffset, aSize);
+                }
+                catch (IOException)
+                {
+                }
+            }
+        }
+
         private const ushort kDefaultPort = 9112;
 
         private readonly ITelnetSessionFactory iFactory;
@@ -81,7 +105,7 @@ namespace CyreTro.MediaServer.Server
         {
             try
             {
-                iFactory.Create(aClient.GetStream()).Process();
+                iFactory.Create(new SessionStream(aClient.Client)).Process();
             }
             finally
             {

@@ -22,6 +22,7 @@ namespace Songbox.Tests
         public readonly string Music;
         public readonly WatchableThread Thread;
         public Engine Engine;
+        public Exception Error;
 
         public LibraryEngine()
         {
@@ -35,7 +36,7 @@ namespace Songbox.Tests
             Track("Cat/c.mp3", "Purr", "Cat", null, "Cat Album", 1, "Jazz");
             Track("Mix/d.mp3", "Green", "Ann", null, "Mix", 1, "Pop");
             Track("Mix/e.mp3", "Yellow", "Bob", null, "Mix", 2, "Pop");
-            Thread = new WatchableThread(e => { });
+            Thread = new WatchableThread(e => Error = e);
         }
 
         private void Track(string aName, string aTitle, string aArtist, string aAlbumArtist, string aAlbum, uint aTrack, string aGenre)
@@ -221,8 +222,10 @@ namespace Songbox.Tests
             }
         }
 
-        [Fact]
-        public void ShellCommandsAnswerOverTheLoopbackListenerUntilInputEnds()
+        /// <summary>
+        /// Starts the engine with its text shell on a free loopback port, and returns the port.
+        /// </summary>
+        private int StartWithShellOnAFreePort()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -231,6 +234,13 @@ namespace Songbox.Tests
             Directory.CreateDirectory(Path.Combine(iHost.Root, "Data", "Shell"));
             File.WriteAllText(Path.Combine(iHost.Root, "Data", "Shell", "settings"), "port=" + port + "\n");
             iHost.Start();
+            return port;
+        }
+
+        [Fact]
+        public void ShellCommandsAnswerOverTheLoopbackListenerUntilInputEnds()
+        {
+            int port = StartWithShellOnAFreePort();
 
             using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 30000 })
             using (var reader = new StreamReader(client.GetStream()))
@@ -245,6 +255,27 @@ namespace Songbox.Tests
                 client.Client.Shutdown(SocketShutdown.Send);
                 reader.ReadToEnd();
             }
+        }
+
+        [Fact]
+        public void ShellClientThatHangsUpMidAnswerEndsOnlyItsOwnSession()
+        {
+            int port = StartWithShellOnAFreePort();
+
+            using (var client = new TcpClient("127.0.0.1", port))
+            {
+                new StreamWriter(client.GetStream()) { AutoFlush = true }.WriteLine("lang avail");
+            }
+
+            using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 30000 })
+            using (var reader = new StreamReader(client.GetStream()))
+            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true })
+            {
+                writer.WriteLine("help");
+                LibraryEngine.Wait(() => reader.ReadLine().StartsWith("Available commands: help"));
+            }
+
+            Assert.Null(iHost.Error);
         }
     }
 }
