@@ -23,9 +23,9 @@ namespace CyreTro.MediaServer.Server
 			IHttpEnvironment environment = aEnvironment as IHttpEnvironment;
 			
 			try {
-				// A method other than GET or HEAD, or a handler returning false, both produce 404.
-				// Any exception produces a 500.
-				if ((environment.Method == "GET" || environment.Method == "HEAD") && HandleRequestGet(environment))
+				// A method other than GET, or a handler returning false, both produce 404. Any
+				// exception produces a 500.
+				if (environment.Method == "GET" && HandleRequestGet(environment))
 				{
 					return;
 				}

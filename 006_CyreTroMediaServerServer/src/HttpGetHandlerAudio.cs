@@ -7,7 +7,7 @@ namespace CyreTro.MediaServer.Server
 {
     /// <summary>
     /// Serves what a resource locator finds for the path after the handler's prefix, whole or as
-    /// one "Range: bytes=first-[last]" part (206 with Content-Range). HEAD gets the headers only.
+    /// one "Range: bytes=first-[last]" part (206 with Content-Range).
     /// </summary>
     public class HttpGetHandlerAudio : HttpGetHandler
     {
@@ -44,11 +44,6 @@ namespace CyreTro.MediaServer.Server
             aEnvironment.ResponseHeaders["Content-Type"] = new string[] { resource.MimeType ?? kDefaultMimeType };
             aEnvironment.ResponseHeaders["Content-Length"] = new string[] { length.ToString(CultureInfo.InvariantCulture) };
             aEnvironment.ResponseHeaders["Accept-Ranges"] = new string[] { "bytes" };
-
-            if (aEnvironment.Method == "HEAD")
-            {
-                return true;
-            }
 
             using (IHttpResourceStream stream = resource.Open())
             {

@@ -103,6 +103,9 @@ namespace peldevio.co.uk
                                 Path.Combine(iAppPath, "cyretro.org.mediaserver"),
                                 iIconPath, aDefaultItunesLocation);
 
+            // Set before Start so sorting uses the current culture from the start.
+            iEngine.SetSortCulture(CultureInfo.CurrentCulture);
+
             iEngine.Start();
 
             var contentTypes = new Dictionary<String, String>();

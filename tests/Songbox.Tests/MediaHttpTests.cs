@@ -28,7 +28,7 @@ namespace Songbox.Tests
                 cover.Save(Path.Combine(iHost.Music, "First", "cover.png"), ImageFormat.Png);
             }
             // The medal art the weight boxes draw on ships in the program's media server folder.
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cyretro.org.mediaserver", "gold.png"), Path.Combine(iHost.Root, "App", "gold.png"));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MediaHttpTests).Assembly.Location), "cyretro.org.mediaserver", "gold.png"), Path.Combine(iHost.Root, "App", "gold.png"));
             ControlPoint.UseFreeHttpPort(iHost);
         }
 
@@ -43,11 +43,10 @@ namespace Songbox.Tests
             iHost.Dispose();
         }
 
-        private HttpWebResponse Send(string aPath, string aMethod = "GET", string aRange = null)
+        private HttpWebResponse Send(string aPath, string aRange = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(iBase + aPath);
             request.Proxy = null;
-            request.Method = aMethod;
             if (aRange != null)
             {
                 request.AddRange(int.Parse(aRange));
@@ -86,7 +85,7 @@ namespace Songbox.Tests
         }
 
         [Fact]
-        public void AudioIsServedWholeInPartsAndByHead()
+        public void AudioIsServedWholeAndInParts()
         {
             Start();
             string path = Path.Combine(iHost.Music, "First", "a.mp3");
@@ -102,10 +101,6 @@ namespace Songbox.Tests
             Assert.Equal(HttpStatusCode.PartialContent, part.StatusCode);
             Assert.Equal("bytes 100-" + (file.Length - 1) + "/" + file.Length, part.Headers["Content-Range"]);
             Assert.Equal(file.Skip(100), Body(part));
-
-            HttpWebResponse head = Send(audio, "HEAD");
-            Assert.Equal(file.Length, head.ContentLength);
-            head.Dispose();
 
             Assert.Equal(HttpStatusCode.NotFound, Status("/audio/0123456789abcdef"));
         }
