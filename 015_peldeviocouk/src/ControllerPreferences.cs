@@ -31,9 +31,9 @@ namespace peldevio.co.uk
 
             iSubnets.EventChanged += SourceChanged;
             iMediator.EventModelChanged += SourceChanged;
-            iBindingFriendlyName = new Binding<string>(iEngine.FriendlyName, aName =>
+            iBindingFriendlyName = new Binding<string>(iEngine.FriendlyName, name =>
             {
-                iFriendlyName = aName;
+                iFriendlyName = name;
                 Publish();
             });
         }
@@ -43,7 +43,7 @@ namespace peldevio.co.uk
             get { return iWatchablePreferences; }
         }
 
-        private void SourceChanged(object aSender, EventArgs aArgs)
+        private void SourceChanged(object sender, EventArgs e)
         {
             iWatchablePreferences.WatchableThread.Schedule(Publish);
         }
@@ -60,13 +60,13 @@ namespace peldevio.co.uk
                 Subnets = new List<string>(iSubnets.Subnets),
                 CurrentSubnet = iSubnets.Current,
                 FriendlyName = iFriendlyName,
-                ActionSetCrashData = aValue => { iHelper.PrivacyOptions.CrashData = aValue; Publish(); },
-                ActionSetUsageLogging = aValue => { iHelper.PrivacyOptions.UsageLogging = aValue; Publish(); },
-                ActionSetParticipateInBeta = aValue => { iMediator.ParticipateInBeta = aValue; Publish(); },
+                ActionSetCrashData = value => { iHelper.PrivacyOptions.CrashData = value; Publish(); },
+                ActionSetUsageLogging = value => { iHelper.PrivacyOptions.UsageLogging = value; Publish(); },
+                ActionSetParticipateInBeta = value => { iMediator.ParticipateInBeta = value; Publish(); },
                 ActionCheckForUpdates = () => iMediator.CheckForUpdates(),
                 ActionApplyUpdates = () => iMediator.Update(),
-                ActionSetPreferredSubnet = aIndex => iSubnets.Current = aIndex,
-                ActionSetFriendlyName = aName => iEngine.SetFriendlyName(aName)
+                ActionSetPreferredSubnet = index => iSubnets.Current = index,
+                ActionSetFriendlyName = name => iEngine.SetFriendlyName(name)
             });
         }
 

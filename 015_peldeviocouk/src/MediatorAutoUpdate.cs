@@ -29,7 +29,13 @@ namespace peldevio.co.uk
         public void CheckForUpdates()
         {
             Model = AutoUpdate.Check(iHelper, ParticipateInBeta);
-            EventModelChanged?.Invoke(this, EventArgs.Empty);
+
+            var handler = EventModelChanged;
+
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
 
         public void Update()
@@ -54,7 +60,12 @@ namespace peldevio.co.uk
 
         public void UpdateRequested()
         {
-            EventUpdateRequested?.Invoke(this, EventArgs.Empty);
+            var handler = EventUpdateRequested;
+
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
         }
     }
 }
