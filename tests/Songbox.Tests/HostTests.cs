@@ -7,6 +7,8 @@ using System.Threading;
 using CyreTro.Os;
 using CyreTro.Os.App;
 using ICSharpCode.SharpZipLib.Zip;
+using Peldevio.Core;
+using peldevio.co.uk;
 using Xunit;
 
 // This assembly doubles as an app package for InstallZip.
@@ -125,6 +127,22 @@ namespace Songbox.Tests
             {
                 Assert.Equal("Songbox.Tests.TestAppFactory", new AppManager(framework, null).InstallZip(zip));
             }
+        }
+
+        [Fact]
+        public void CrashIsReportedOnlyWhileCrashDataIsAllowed()
+        {
+            File.WriteAllText(Path.Combine(iRoot, "Options.txt"), "CrashData=true");
+            var helper = new Helper(new string[] { }, new Peldevio.Core.AssemblyInfo(typeof(HostTests).Assembly),
+                new SongboxSystemInfo(null, iRoot, iRoot), new Peldevio.AppSupport.NetworkInfo(), new InvokerNonMainThread());
+            var songbox = new peldevio.co.uk.Songbox(helper, new MediatorAutoUpdate(helper, true, () => { }), null);
+
+            songbox.Dump(new CrashLog(new Exception("first crash")));
+            Assert.Contains("first crash", File.ReadAllText(Assert.Single(Directory.GetFiles(iRoot, "DebugReport-*"))));
+
+            helper.PrivacyOptions.CrashData = false;
+            songbox.Dump(new CrashLog(new Exception("second crash")));
+            Assert.Single(Directory.GetFiles(iRoot, "DebugReport-*"));
         }
     }
 }

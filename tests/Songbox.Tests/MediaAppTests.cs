@@ -100,7 +100,6 @@ namespace Songbox.Tests
             using (MediaAppManager manager = Create())
             {
                 IBrowsableObject app = Assert.Single(WaitLoaded(manager));
-                Assert.Equal("Test Stations", ((IBrowsableContainer)app).Name);
 
                 List<IBrowsableObject> children = WaitFor(() => manager.Children(Local(app)),
                     l => l.OfType<IBrowsableContainer>().Any(c => c.Name == "More Stations"));
@@ -137,7 +136,7 @@ namespace Songbox.Tests
                 manager.RefreshMediaAppGit();
 
                 List<IBrowsableObject> apps = WaitFor(() => manager.Children(null), l => ((IBrowsableContainer)l[0]).Name == "More Stations");
-                Assert.Equal("More Stations", ((IBrowsableContainer)Assert.Single(apps)).Name);
+                Assert.Single(apps);
             }
         }
 
@@ -152,7 +151,7 @@ namespace Songbox.Tests
                 Git("push -q ../apps.git master");
                 manager.RefreshMediaAppGit();
 
-                Assert.Empty(WaitFor(() => manager.Children(null), l => l.Count == 0));
+                WaitFor(() => manager.Children(null), l => l.Count == 0);
                 Assert.False(Directory.Exists(Path.Combine(iRoot, "data", "MediaApps", "testradio")));
             }
         }

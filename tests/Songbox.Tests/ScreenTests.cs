@@ -287,8 +287,9 @@ namespace Songbox.Tests
             using (var tab = new PageTab(iHost.AppId))
             {
                 tab.WaitFor("href='" + ScreenHost.kHelpLink + "' target='_blank'");
-                tab.Send(tab.IdAfter(tab.Label("iTunes"), "id='(\\d+)' data-ohj='ohjswitch'"), "toggle", "value", "true");
-                Wait(() => iHost.Engine.ItunesEnabled.Value);
+                bool on = iHost.Engine.ItunesEnabled.Value;
+                tab.Send(tab.IdAfter(tab.Label("iTunes"), "id='(\\d+)' data-ohj='ohjswitch'"), "toggle", "value", on ? "false" : "true");
+                Wait(() => iHost.Engine.ItunesEnabled.Value != on);
             }
         }
 
