@@ -107,10 +107,11 @@ namespace CyreTro.Tcp
             try
             {
                 // A false result means the accept completed synchronously and the Completed event
-                // will not fire, so it is handled here.
+                // will not fire, so it is handled here, on a pool thread so that a run of
+                // synchronous accepts does not nest, each level holding an accept permit.
                 if (!iListenSocket.AcceptAsync(args))
                 {
-                    ProcessAccept(args);
+                    ThreadPool.QueueUserWorkItem(delegate { ProcessAccept(args); });
                 }
             }
             catch
@@ -141,8 +142,14 @@ namespace CyreTro.Tcp
                 }
                 session.Run(socket, SessionComplete);
             }
-            // The args are recycled whether the accept succeeded or failed. A failed accept does
-            // not post a new one, which ends the accept loop once the listener is closed.
+            else if (aArgs.SocketError != SocketError.OperationAborted)
+            {
+                // A single failed accept (e.g. the client reset first) on an open listener is
+                // replaced, so the server goes on accepting.
+                BeginAccept();
+            }
+            // The args are recycled whether the accept succeeded or failed. An accept aborted by
+            // closing the listener does not post a new one, which ends the accept loop.
             lock (iAcceptEventArgs)
             {
                 iAcceptEventArgs.Push(aArgs);
@@ -203,6 +210,9 @@ namespace CyreTro.Tcp
                 session.Dispose();
                 iSessions.Remove(session);
             }
+            iAcceptSemaphore.Dispose();
+            iTcpSessionSemaphore.Dispose();
+            iCancellationTokenSource.Dispose();
         }
     }
 }
