@@ -66,6 +66,30 @@ namespace Songbox.Tests
             }
         }
 
+        // Writes part of an array, then two lines longer than a session's 256 KiB send region.
+        private class PartAndLongLines : CyreTro.Tcp.ITcpSessionHandler
+        {
+            public void Process(CyreTro.Tcp.ITcpStream aStream, Action aCallback)
+            {
+                aStream.Write(Encoding.ASCII.GetBytes("abcde"), 0, 3);
+                aStream.WriteLineLf(new string('l', 300000), Encoding.ASCII);
+                aStream.WriteLineCrLf(new string('c', 300000), Encoding.ASCII);
+                aCallback();
+            }
+        }
+
+        [Fact]
+        public void TcpWritesSendTheBytesAskedForWhateverTheirLength()
+        {
+            // One session, whose send region ends the server's shared buffer.
+            var server = new CyreTro.Tcp.TcpServer(IPAddress.Loopback, 0, 1, new PartAndLongLines());
+            using (TcpClient client = new TcpClient("127.0.0.1", server.Endpoint.Port) { ReceiveTimeout = 30000 })
+            {
+                Assert.Equal("abc" + new string('l', 300000) + "\n" + new string('c', 300000) + "\r\n", new StreamReader(client.GetStream()).ReadToEnd());
+            }
+            server.Dispose();
+        }
+
         [Fact]
         public void LogManagerWritesReadsBackAndClears()
         {

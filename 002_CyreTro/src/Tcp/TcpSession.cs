@@ -377,7 +377,7 @@ namespace CyreTro.Tcp
 
         private void WriteLine(byte[] aValue, byte[] aNewline)
         {
-            iSendQueue.Write(aValue);
+            Write(aValue);
             iSendQueue.Write(aNewline);
         }
 
@@ -465,9 +465,9 @@ namespace CyreTro.Tcp
             {
                 if (count > 0)
                 {
-                    // A buffer starting at offset zero is queued without a copy, so the caller
-                    // must not reuse it until it has been sent.
-                    if (aOffset == 0)
+                    // A whole buffer is queued without a copy, so the caller must not reuse it
+                    // until it has been sent.
+                    if (aOffset == 0 && count == aBuffer.Length)
                     {
                         iSendQueue.Write(aBuffer);
                     }
@@ -489,7 +489,7 @@ namespace CyreTro.Tcp
         {
             if (aValue != null && aValue.Length > 0)
             {
-                iSendQueue.Write(aEncoding.GetBytes(aValue));
+                Write(aEncoding.GetBytes(aValue));
                 iSendQueue.Write(new byte[] { kCarriageReturn, kNewline });
             }
         }
@@ -498,7 +498,7 @@ namespace CyreTro.Tcp
         {
             if (aValue != null && aValue.Length > 0)
             {
-                iSendQueue.Write(aEncoding.GetBytes(aValue));
+                Write(aEncoding.GetBytes(aValue));
                 iSendQueue.Write(new byte[] { kNewline });
             }
         }
