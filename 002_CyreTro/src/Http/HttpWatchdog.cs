@@ -64,11 +64,14 @@ namespace CyreTro.Http
 
         public void Dispose()
         {
-            // Waits for any timer callback still running to finish before returning.
+            // Waits for any timer callback still running to finish before returning. A timer
+            // already disposed returns false and never signals the handle, so there is no wait.
             using (ManualResetEvent handle = new ManualResetEvent(false))
             {
-                iTimer.Dispose(handle);
-                handle.WaitOne();
+                if (iTimer.Dispose(handle))
+                {
+                    handle.WaitOne();
+                }
             }
         }
 
