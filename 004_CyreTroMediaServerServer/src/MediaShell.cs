@@ -560,7 +560,14 @@ namespace CyreTro.MediaServer.Server
             // set the sort culture, or show the current one
             if (aTokens.Any())
             {
-                iEngine.SetSortCulture(CultureInfo.GetCultureInfo(aTokens.First().Value));
+                try
+                {
+                    iEngine.SetSortCulture(CultureInfo.GetCultureInfo(aTokens.First().Value));
+                }
+                catch (CultureNotFoundException)
+                {
+                    WriteLine("Invalid culture specified");
+                }
             }
             else
             {

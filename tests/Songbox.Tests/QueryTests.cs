@@ -258,6 +258,30 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void ShellAnswersAnUnknownSortCultureAndTakesTheNextCommand()
+        {
+            int port = StartWithShellOnAFreePort();
+
+            using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 30000 })
+            using (var reader = new StreamReader(client.GetStream()))
+            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true })
+            {
+                writer.WriteLine("lang sort xx-nowhere");
+                writer.WriteLine("help");
+                var lines = new List<string>();
+
+                for (string line = reader.ReadLine(); !line.StartsWith("Available commands: help"); line = reader.ReadLine())
+                {
+                    lines.Add(line);
+                }
+
+                Assert.Contains("Invalid culture specified", lines);
+            }
+
+            Assert.Null(iHost.Error);
+        }
+
+        [Fact]
         public void ShellClientThatHangsUpMidAnswerEndsOnlyItsOwnSession()
         {
             int port = StartWithShellOnAFreePort();
