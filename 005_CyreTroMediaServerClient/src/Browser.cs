@@ -83,7 +83,7 @@ namespace CyreTro.MediaServer.Client
         /// <param name="aIndex">Zero-based index in array at which to begin copying.</param>
         public void CopyTo(Array aArray, int aIndex)
         {
-            iPage.CopyTo(aArray as ViewableDatum[], aIndex);
+            ((ICollection)iPage).CopyTo(aArray, aIndex);
         }
 
         /// <summary>

@@ -42,6 +42,7 @@ namespace Songbox.Tests
             browser.Down(0);
             Assert.Equal("Items", browser.PageType);
             Assert.Equal(new[] { "Red Song", "Blue Song" }, Page(browser, audio.Title));
+            Assert.Equal(new[] { "Red Song", "Blue Song" }, new System.Collections.ArrayList(browser).Cast<ViewableDatum>().Select(v => v.Find(audio.Title)));
 
             browser.Up();
             browser.Up();
@@ -62,6 +63,7 @@ namespace Songbox.Tests
             searcher.Tag = "artist";
             searcher.Search = "bob";
             Assert.Equal(new[] { "Yellow" }, searcher.Cast<ViewableDatum>().Select(v => v.Find(engine.TagManager.Audio.Title)));
+            Assert.Equal(new[] { "Yellow" }, new System.Collections.ArrayList(searcher).Cast<ViewableDatum>().Select(v => v.Find(engine.TagManager.Audio.Title)));
         }
     }
 }
