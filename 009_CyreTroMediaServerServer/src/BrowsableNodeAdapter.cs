@@ -133,7 +133,10 @@ namespace CyreTro.MediaServer.Server
                 if (container != null)
                 {
                     IBrowsableNodeAdapter containerAdapter = iNodeHandler.FindLocked(container.Id);
-                    children.Add(new BrowsableContainerAdapter(iNodeHandler, containerAdapter.Node, iUpdateId));
+                    if (containerAdapter != null)
+                    {
+                        children.Add(new BrowsableContainerAdapter(iNodeHandler, containerAdapter.Node, iUpdateId));
+                    }
                 }
 
                 IBrowsableNodeDatum datum = child as IBrowsableNodeDatum;

@@ -20,7 +20,10 @@ namespace CyreTro.MediaServer.Server
             document.OptionDefaultStreamEncoding = Encoding.UTF8;
             document.OptionOutputAsXml = true;
             document.OptionFixNestedTags = true;
-            document.Load(data as System.IO.Stream);
+            using (System.IO.Stream stream = data as System.IO.Stream)
+            {
+                document.Load(stream);
+            }
             // The stream is created read-only, so callers cannot write into it.
             return new System.IO.MemoryStream(Encoding.UTF8.GetBytes(document.DocumentNode.InnerHtml), false);
         }

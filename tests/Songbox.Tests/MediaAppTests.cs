@@ -155,5 +155,45 @@ namespace Songbox.Tests
                 Assert.False(Directory.Exists(Path.Combine(iRoot, "data", "MediaApps", "testradio")));
             }
         }
+
+        private sealed class NodeWithContainers : BrowsableNode
+        {
+            private readonly string[] iContainers;
+
+            public NodeWithContainers(string aId, params string[] aContainers)
+                : base(aId, null, aId, null, null, null)
+            {
+                iContainers = aContainers;
+            }
+
+            public override IEnumerable<IBrowsableNodeObject> Children
+            {
+                get { return iContainers.Select(c => new BrowsableNodeContainer(c)); }
+            }
+        }
+
+        [Fact]
+        public void ChildContainerNotRegisteredIsSkipped()
+        {
+            BrowsableNodeManager manager = new BrowsableNodeManager("mediaapp");
+            using (IAtomic t = manager.CreateTransaction())
+            {
+                manager.Add(t, new NodeWithContainers("p", "gone", "kept"));
+                manager.Add(t, new BrowsableNode("kept", "p", "Kept", null, null, null));
+            }
+            Assert.Equal(new[] { "Kept" }, manager.Children("p").Cast<IBrowsableContainer>().Select(c => c.Name));
+        }
+
+        [Fact]
+        public void HtmlFetchClosesTheFetchedFile()
+        {
+            string page = Path.Combine(iRoot, "page.html");
+            File.WriteAllText(page, "<html><body><p>text</body></html>");
+            using ((Stream)new HapXmlUrlResolver().GetEntity(new Uri(page), null, typeof(Stream)))
+            {
+            }
+            // Opening the file alone fails while the resolver still holds it open.
+            new FileStream(page, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
     }
 }
