@@ -186,8 +186,10 @@ namespace CyreTro.MediaServer.Server
                 }
                 try
                 {
-                    WebClient client = new WebClient();
-                    client.DownloadFile(aArtwork, f);
+                    using (WebClient client = new WebClient())
+                    {
+                        client.DownloadFile(aArtwork, f);
+                    }
                 }
                 catch
                 {
@@ -493,8 +495,9 @@ namespace CyreTro.MediaServer.Server
             IEnumerable<IBrowsableNode> l = Download(iMediaAppDownload.Root, null);
             Monitor.Enter(iLock);
             // On abort the Downloading folder stays; the next pass deletes it before starting
-            // again.
-            if (l == null)
+            // again. An app deleted during the download has lost its folder and nodes, so nothing
+            // is swapped in.
+            if (l == null || iDeleted)
                 return;
             iMediaApp = iMediaAppDownload;
             // Only clears the pending update when it is the one just applied; a newer Update that
