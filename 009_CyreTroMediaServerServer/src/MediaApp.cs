@@ -154,7 +154,7 @@ namespace CyreTro.MediaServer.Server
         {
             get
             {
-                const uint kMaxCheckPeriodMinutes = 60 * 60 * 12;
+                const uint kMaxCheckPeriodMinutes = 60 * 12;
                 int minutes = (int)iPeriod;
                 if (minutes > kMaxCheckPeriodMinutes)
                 {
@@ -198,9 +198,9 @@ namespace CyreTro.MediaServer.Server
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                Log.Write("ma", "Xslt error from {0} (type = {1})", aLink.Id, aLink.Type);
+                Log.Write("ma", "Xslt error from {0} (type = {1}): {2}", aLink.Id, aLink.Type, e);
                 return new MediaAppContainerNull(aLink);
             }
             return new MediaAppContainer(aLink, result);

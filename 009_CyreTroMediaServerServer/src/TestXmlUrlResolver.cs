@@ -15,10 +15,12 @@ namespace CyreTro.MediaServer.Server
         {
             Log.Write("ma", "Downloading {0} [test]", absoluteUri.AbsoluteUri);
             object data = base.GetEntity(absoluteUri, role, ofObjectToReturn);
-            // The reader is not disposed, so the underlying response stream stays open.
-            StreamReader reader = new StreamReader(data as Stream);
-            string stream = reader.ReadToEnd();
-            return new MemoryStream(Encoding.UTF8.GetBytes(stream), false);
+            // Disposing the reader closes the underlying response stream.
+            using (StreamReader reader = new StreamReader(data as Stream))
+            {
+                string stream = reader.ReadToEnd();
+                return new MemoryStream(Encoding.UTF8.GetBytes(stream), false);
+            }
         }
     }
 }
