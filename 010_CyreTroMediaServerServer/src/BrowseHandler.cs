@@ -97,7 +97,15 @@ namespace CyreTro.MediaServer.Server
                     }
                     request = node.CreateRequest();
 
-                    iQueryHandler.Query(request);
+                    // A failed query is dropped here, so the nodes queued after it are still
+                    // cached.
+                    try
+                    {
+                        iQueryHandler.Query(request);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
             catch

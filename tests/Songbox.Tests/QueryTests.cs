@@ -301,5 +301,31 @@ namespace Songbox.Tests
 
             Assert.Null(iHost.Error);
         }
+
+        private class FailingOnceQueryHandler : IQueryHandler
+        {
+            public int Calls;
+
+            public IEnumerable<IDatum> Query(IRequest aRequest)
+            {
+                if (Interlocked.Increment(ref Calls) == 1)
+                {
+                    throw new InvalidOperationException();
+                }
+                return new IDatum[0];
+            }
+        }
+
+        [Fact]
+        public void BrowseNodeCacherGoesOnAfterAQueryFails()
+        {
+            var handler = new FailingOnceQueryHandler();
+            var cacher = new BrowseNodeCacher(handler);
+            IBrowseNode node = new TagManager().DeserialiseBrowseNode("audio by genre then");
+            cacher.Queue(node);
+            cacher.Queue(node);
+            LibraryEngine.Wait(() => handler.Calls == 2);
+            cacher.Dispose();
+        }
     }
 }
