@@ -136,7 +136,7 @@ namespace CyreTro.MediaServer.Server
                     {
                         // Relative entries are resolved against the playlist's own folder.
                         var fileName = Path.Combine(aFile.DirectoryName, line);
-                        var uri = new Uri("file://" + fileName);
+                        var uri = new Uri(fileName);
 
                         if (string.IsNullOrEmpty(title))
                         {

@@ -41,6 +41,15 @@ namespace Songbox.Tests
             Assert.All(entries.Elements(), e => Assert.Contains("/audio/", e.Element(ControlPoint.kDidl + "res").Value));
         }
 
+        [Fact]
+        public void RelativeM3uEntryWithAHashInItsNameKeepsItsWholePath()
+        {
+            string list = Path.Combine(iHost.Music, "First", "odd.m3u");
+            File.WriteAllText(list, "a#1.mp3\n");
+            IPlaylistItem entry = new PlaylistScannerM3u().Scan(new FileInfo(list)).Single();
+            Assert.Equal(Path.Combine(iHost.Music, "First", "a#1.mp3"), entry.Uri.LocalPath);
+        }
+
         private class Listener : IPlaylistManagerListener
         {
             public int Changes;
