@@ -64,8 +64,14 @@ namespace CyreTro.MediaServer.Server
         {
             iOutputWatchable.Dispose();
 
-            iWatcher1.Dispose();
-            iWatcher2.Dispose();
+            if (iWatcher1 != null)
+            {
+                iWatcher1.Dispose();
+            }
+            if (iWatcher2 != null)
+            {
+                iWatcher2.Dispose();
+            }
         }
 
         public IWatchableThread WatchableThread

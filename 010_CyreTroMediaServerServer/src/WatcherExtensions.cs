@@ -19,7 +19,7 @@ namespace CyreTro.MediaServer.Server
 
         public static Watcher<T> CreateWatcher<T>(this IWatchable<T> aWatchable, Action<T> aOnOpen, Action<T, T> aOnChange, Action<T> aOnClose)
         {
-            Watcher<T> watcher = new Watcher<T>(aOnOpen, aOnChange);
+            Watcher<T> watcher = new Watcher<T>(aOnOpen, aOnChange, aOnClose);
             watcher.Watch(aWatchable);
             return watcher;
         }

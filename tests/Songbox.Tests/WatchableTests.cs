@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using CyreTro.MediaServer.Server;
 using CyreTro.Os.App;
 using Xunit;
 
@@ -196,6 +197,25 @@ namespace Songbox.Tests
             Assert.Equal(1, rate);
             Assert.True(SpinWait.SpinUntil(() => rate == 2, 5000));
             Assert.False(SpinWait.SpinUntil(() => rate > 2, 500));
+        }
+
+        [Fact]
+        public void CombinedWatchableDisposesBeforeAnyWatcherIsAdded()
+        {
+            var combined = new CombinedWatchable<int, int, int>(iThread, "sum", new Watchable<int>(iThread, "a", 1), new Watchable<int>(iThread, "b", 2), (a, b) => a + b);
+            Assert.Equal(3, combined.Value);
+            combined.Dispose();
+        }
+
+        [Fact]
+        public void WatcherCreatedWithACloseCallbackIsToldOfTheClose()
+        {
+            var watchable = new Watchable<int>(iThread, "w", 1);
+            int closed = 0;
+            Watcher<int> watcher = watchable.CreateWatcher(null, (v, p) => { }, v => closed = v);
+            watchable.Update(4);
+            watcher.Dispose();
+            Assert.Equal(4, closed);
         }
     }
 }

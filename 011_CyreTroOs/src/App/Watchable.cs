@@ -105,19 +105,22 @@ namespace CyreTro.Os.App
     }
 
     /// <summary>
-    /// Watches one watchable through two callbacks: aOnOpen with the value it opens with (may be
-    /// null) and aOnChange with (new, previous) on each update.
+    /// Watches one watchable through its callbacks: aOnOpen with the value it opens with (may be
+    /// null), aOnChange with (new, previous) on each update and aOnClose with the value it closes
+    /// with (may be null).
     /// </summary>
     public class Watcher<T> : IWatcher<T>, IDisposable
     {
         private readonly Action<T> iOnOpen;
         private readonly Action<T, T> iOnChange;
+        private readonly Action<T> iOnClose;
         private IWatchable<T> iWatchable;
 
-        public Watcher(Action<T> aOnOpen, Action<T, T> aOnChange)
+        public Watcher(Action<T> aOnOpen, Action<T, T> aOnChange, Action<T> aOnClose = null)
         {
             iOnOpen = aOnOpen;
             iOnChange = aOnChange;
+            iOnClose = aOnClose;
         }
 
         public void Watch(IWatchable<T> aWatchable)
@@ -141,6 +144,10 @@ namespace CyreTro.Os.App
 
         public void ItemClose(string aId, T aValue)
         {
+            if (iOnClose != null)
+            {
+                iOnClose(aValue);
+            }
         }
 
         /// <summary>
