@@ -921,13 +921,13 @@ namespace CyreTro.MediaServer.Server
                                 IDatum content = contents.First();
                                 // Playlist items are created with update id 0, not the current
                                 // update id.
-                                containers.Add(new BrowsableDatum(pId + "#" + hm, pId, 0, content.Metadata));
+                                containers.Add(new BrowsableDatum(pId + "#" + hm.Value, pId, 0, content.Metadata));
                                 continue;
                             }
                         }
 
                         IEnumerable<IMetadatum> metadata = ConvertPlaylistMetadataToAudioMetadata(datum.Metadata, uri, hm.Value);
-                        containers.Add(new BrowsableDatum(pId + "#" + hm, pId, 0, metadata));
+                        containers.Add(new BrowsableDatum(pId + "#" + hm.Value, pId, 0, metadata));
                     }
                 }
 
