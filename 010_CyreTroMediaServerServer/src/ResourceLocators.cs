@@ -243,14 +243,16 @@ namespace CyreTro.MediaServer.Server
         {
             using (SolidBrush brush = new SolidBrush(aColor))
             {
-                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
-                path.AddLine(new Point((aX1 * kScaleFactor), (aY1 * kScaleFactor)), new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)));
-                path.AddLine(new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)), new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)));
-                path.AddLine(new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)), new Point((aX4 * kScaleFactor), (aY4 * kScaleFactor)));
+                using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
+                {
+                    path.AddLine(new Point((aX1 * kScaleFactor), (aY1 * kScaleFactor)), new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)));
+                    path.AddLine(new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)), new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)));
+                    path.AddLine(new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)), new Point((aX4 * kScaleFactor), (aY4 * kScaleFactor)));
 
-                path.CloseFigure();
+                    path.CloseFigure();
 
-                aGraphics.FillPath(brush, path);
+                    aGraphics.FillPath(brush, path);
+                }
             }
         }
 
@@ -405,24 +407,26 @@ namespace CyreTro.MediaServer.Server
             Color backColorDark2 = HSLtoColor(hslBackColorDark2);
 
             Bitmap bitmap = new Bitmap(320, 320); // kScaleFactor
-            Graphics graphics = Graphics.FromImage(bitmap);
-
-            // background
-            FillTrapezoid(graphics, backColor, 0, 3, 4, 0, 4, 4, 0, 7);
-            FillTrapezoid(graphics, backColorLight, 4, 0, 4, 4, 8, 7, 8, 3);
-            FillTrapezoid(graphics, backColorLight2, 0, 7, 4, 4, 8, 7, 4, 10);
-            FillTrapezoid(graphics, backColorDark, 0, 3, 4, 6, 4, 10, 0, 7);
-            FillTrapezoid(graphics, backColorDark2, 4, 6, 4, 10, 8, 7, 8, 3);
-
-            // Maps the 160 by 128 rectangle onto a parallelogram with corners (128,192), (256,96)
-            // and (128,320). Drawing after this is sheared onto the right-hand face.
-            PointF[] transformation = { new PointF(128, 192), new PointF(256, 96), new PointF(128, 320) };
-            Matrix matrix = new Matrix(new Rectangle(0, 0, 160, 128), transformation); // kScaleFactor
-            graphics.Transform = matrix;
-            // These coordinates are in the untransformed 160 by 128 space, not grid units.
-            graphics.DrawImage(aImage, 32, 16, 96, 96); // kScaleFactor
             // Disposed before the bitmap is returned so that all drawing is flushed into it.
-            graphics.Dispose();
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                // background
+                FillTrapezoid(graphics, backColor, 0, 3, 4, 0, 4, 4, 0, 7);
+                FillTrapezoid(graphics, backColorLight, 4, 0, 4, 4, 8, 7, 8, 3);
+                FillTrapezoid(graphics, backColorLight2, 0, 7, 4, 4, 8, 7, 4, 10);
+                FillTrapezoid(graphics, backColorDark, 0, 3, 4, 6, 4, 10, 0, 7);
+                FillTrapezoid(graphics, backColorDark2, 4, 6, 4, 10, 8, 7, 8, 3);
+
+                // Maps the 160 by 128 rectangle onto a parallelogram with corners (128,192), (256,96)
+                // and (128,320). Drawing after this is sheared onto the right-hand face.
+                PointF[] transformation = { new PointF(128, 192), new PointF(256, 96), new PointF(128, 320) };
+                using (Matrix matrix = new Matrix(new Rectangle(0, 0, 160, 128), transformation)) // kScaleFactor
+                {
+                    graphics.Transform = matrix;
+                    // These coordinates are in the untransformed 160 by 128 space, not grid units.
+                    graphics.DrawImage(aImage, 32, 16, 96, 96); // kScaleFactor
+                }
+            }
             return bitmap;
         }
 
@@ -494,14 +498,16 @@ namespace CyreTro.MediaServer.Server
         {
             using (SolidBrush brush = new SolidBrush(aColor))
             {
-                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
-                path.AddLine(new Point((aX1 * kScaleFactor), (aY1 * kScaleFactor)), new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)));
-                path.AddLine(new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)), new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)));
-                path.AddLine(new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)), new Point((aX4 * kScaleFactor), (aY4 * kScaleFactor)));
+                using (System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath())
+                {
+                    path.AddLine(new Point((aX1 * kScaleFactor), (aY1 * kScaleFactor)), new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)));
+                    path.AddLine(new Point((aX2 * kScaleFactor), (aY2 * kScaleFactor)), new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)));
+                    path.AddLine(new Point((aX3 * kScaleFactor), (aY3 * kScaleFactor)), new Point((aX4 * kScaleFactor), (aY4 * kScaleFactor)));
 
-                path.CloseFigure();
+                    path.CloseFigure();
 
-                aGraphics.FillPath(brush, path);
+                    aGraphics.FillPath(brush, path);
+                }
             }
         }
 
@@ -632,28 +638,30 @@ namespace CyreTro.MediaServer.Server
             Color backColorDark2 = HSLtoColor(hslBackColorDark2);
 
             Bitmap bitmap = new Bitmap(320, 320); // kScaleFactor
-            Graphics graphics = Graphics.FromImage(bitmap);
-
-            // background
-            FillTrapezoid(graphics, backColor, 0, 3, 4, 0, 4, 4, 0, 7);
-            FillTrapezoid(graphics, backColorLight, 4, 0, 4, 4, 8, 7, 8, 3);
-            FillTrapezoid(graphics, backColorLight2, 0, 7, 4, 4, 8, 7, 4, 10);
-            FillTrapezoid(graphics, backColorDark, 0, 3, 4, 6, 4, 10, 0, 7);
-            FillTrapezoid(graphics, backColorDark2, 4, 6, 4, 10, 8, 7, 8, 3);
-
-            PointF[] transformation = { new PointF(128, 192), new PointF(256, 96), new PointF(128, 320) };
-            Matrix matrix = new Matrix(new Rectangle(0, 0, 160, 128), transformation); // kScaleFactor
-            graphics.Transform = matrix;
-            // Year 0 means unparsed or out of range, and the box is drawn without text.
-            if (aYear != 0)
+            using (Graphics graphics = Graphics.FromImage(bitmap))
             {
-                using (Font font = new Font(FontFamily.GenericSansSerif, 32, FontStyle.Bold))
+                // background
+                FillTrapezoid(graphics, backColor, 0, 3, 4, 0, 4, 4, 0, 7);
+                FillTrapezoid(graphics, backColorLight, 4, 0, 4, 4, 8, 7, 8, 3);
+                FillTrapezoid(graphics, backColorLight2, 0, 7, 4, 4, 8, 7, 4, 10);
+                FillTrapezoid(graphics, backColorDark, 0, 3, 4, 6, 4, 10, 0, 7);
+                FillTrapezoid(graphics, backColorDark2, 4, 6, 4, 10, 8, 7, 8, 3);
+
+                PointF[] transformation = { new PointF(128, 192), new PointF(256, 96), new PointF(128, 320) };
+                using (Matrix matrix = new Matrix(new Rectangle(0, 0, 160, 128), transformation)) // kScaleFactor
                 {
-                    string year = aYear.ToString();
-                    graphics.DrawString(year, font, Brushes.White, new PointF(16, 16));
+                    graphics.Transform = matrix;
+                    // Year 0 means unparsed or out of range, and the box is drawn without text.
+                    if (aYear != 0)
+                    {
+                        using (Font font = new Font(FontFamily.GenericSansSerif, 32, FontStyle.Bold))
+                        {
+                            string year = aYear.ToString();
+                            graphics.DrawString(year, font, Brushes.White, new PointF(16, 16));
+                        }
+                    }
                 }
             }
-            graphics.Dispose();
             return bitmap;
         }
 
