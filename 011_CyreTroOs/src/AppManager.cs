@@ -337,6 +337,10 @@ namespace CyreTro.Os
                             if (entry.Name != string.Empty) {
                                 string path = GetEntryPath(aOutputDirectory, entry.Name);
 
+                                // A zip need not hold an entry for each folder, so the file's own
+                                // folder is created here.
+                                Directory.CreateDirectory(Path.GetDirectoryName(path));
+
                                 using (FileStream file = File.Create(path)) {
                                     int count = 2048;
                                     byte[] buffer = new byte[2048];
@@ -405,6 +409,9 @@ namespace CyreTro.Os
                         }
                     }
                 }
+
+                // Only an app's definition is kept; any other closes its file here.
+                assembly.Dispose();
             }
             catch {
             }
@@ -494,9 +501,10 @@ namespace CyreTro.Os
                 }
 
                 DirectoryInfo info = new DirectoryInfo(installRoot);
-                AssemblyDefinition assembly = GetAppAssembly(info);
-                string factoryClass = GetAppFactoryClass(assembly);
-                return factoryClass;
+                using (AssemblyDefinition assembly = GetAppAssembly(info)) {
+                    string factoryClass = GetAppFactoryClass(assembly);
+                    return factoryClass;
+                }
             }
         }
 

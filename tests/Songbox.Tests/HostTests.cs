@@ -130,6 +130,24 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void InstallZipTakesFilesInFoldersWithoutFolderEntries()
+        {
+            // FastZip writes no entry for a folder that holds files.
+            string package = Path.Combine(iRoot, "package");
+            Directory.CreateDirectory(Path.Combine(package, "css"));
+            File.Copy(typeof(TestAppFactory).Assembly.Location, Path.Combine(package, "App.dll"));
+            File.WriteAllText(Path.Combine(package, "css", "main.css"), "body {}");
+            string zip = Path.Combine(iRoot, "app.zip");
+            new FastZip().CreateZip(zip, package, true, null);
+
+            using (Framework framework = CreateFramework())
+            {
+                Assert.Equal("Songbox.Tests.TestAppFactory", new AppManager(framework, null).InstallZip(zip));
+                Assert.True(File.Exists(Path.Combine(iRoot, "TemporaryInstall", "css", "main.css")));
+            }
+        }
+
+        [Fact]
         public void CrashIsReportedOnlyWhileCrashDataIsAllowed()
         {
             File.WriteAllText(Path.Combine(iRoot, "Options.txt"), "CrashData=true");
