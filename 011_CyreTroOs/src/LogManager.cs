@@ -65,10 +65,12 @@ namespace CyreTro.Os
 
         public void Clear()
         {
-            iFile.Dispose();
-            Directory.Delete(iDataRoot, true);
-            Directory.CreateDirectory(iDataRoot);
-            CreateLogfileLocked(DateTime.Now);
+            lock (iLock) {
+                iFile.Dispose();
+                Directory.Delete(iDataRoot, true);
+                Directory.CreateDirectory(iDataRoot);
+                CreateLogfileLocked(DateTime.Now);
+            }
         }
 
         /// <summary>
