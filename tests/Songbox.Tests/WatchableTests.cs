@@ -67,6 +67,19 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void InlineExecuteLetsOtherThreadsSchedule()
+        {
+            bool scheduled = false;
+            iThread.Execute(() => iThread.Execute(() =>
+            {
+                Thread other = new Thread(() => iThread.Schedule(() => { }));
+                other.Start();
+                scheduled = other.Join(5000);
+            }));
+            Assert.True(scheduled);
+        }
+
+        [Fact]
         public void WatcherIsOpenedUpdatedAndClosedInOrder()
         {
             var watchable = new Watchable<int>(iThread, "w", 1);

@@ -81,15 +81,20 @@ namespace CyreTro.Os.App
         public void Execute(Action aAction)
         {
             Task wait = null;
+            bool inline;
 
             lock (iLock) {
-                // When called from the queue itself, the action runs inline; queuing it and
-                // waiting would block forever.
-                if (Task.CurrentId == iRunningTaskId) {
-                    aAction();
-                    return;
-                }
+                inline = Task.CurrentId == iRunningTaskId;
+            }
 
+            // When called from the queue itself, the action runs inline, outside the lock so other
+            // threads can still queue work; queuing it and waiting would block forever.
+            if (inline) {
+                aAction();
+                return;
+            }
+
+            lock (iLock) {
                 wait = iTask = iTask.ContinueWith((t) => {
                     lock (iLock) {
                         iRunningTaskId = wait.Id;
