@@ -254,6 +254,11 @@ namespace peldevio.co.uk
                             {
                                 iSongboxProcess = null;
                             }
+
+                            if (songboxProcess != null)
+                            {
+                                songboxProcess.Dispose();
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -360,6 +365,16 @@ namespace peldevio.co.uk
                 }
             };
             mediator.CheckForUpdates();
+
+            // With no update to install (none found or the check failed), the program is
+            // supervised again, unless the service is stopping.
+            lock (iUpdateLock)
+            {
+                if (!updating && iPerformUpdate)
+                {
+                    StartWatchdogThread();
+                }
+            }
         }
 
         protected override void OnStart(string[] args)

@@ -46,10 +46,18 @@ namespace Songbox.Tests
                 Thread.Sleep(100);
                 pids = File.Exists(runs) ? File.ReadAllLines(runs) : pids;
             }
+            // The update signal stops the program; no update feed is set, so there is no update and it is started again.
+            ((EventWaitHandle)type.GetField("iUpdateSignal", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service)).Set();
+            for (int i = 0; i < 150 && pids.Length == 2; i++)
+            {
+                Thread.Sleep(100);
+                pids = File.ReadAllLines(runs);
+            }
             type.GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
 
-            Assert.Equal(2, pids.Length);
+            Assert.Equal(3, pids.Length);
             Assert.False(Directory.Exists("/proc/" + pids[1]));
+            Assert.False(Directory.Exists("/proc/" + pids[2]));
         }
     }
 }
