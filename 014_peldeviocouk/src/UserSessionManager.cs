@@ -126,7 +126,7 @@ namespace peldevio.co.uk
         [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUser", SetLastError = true, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
         public extern static bool CreateProcessAsUser(IntPtr aToken, String aApplicationName, String aCommandLine, ref SECURITY_ATTRIBUTES aProcessAttributes, ref SECURITY_ATTRIBUTES aThreadAttributes, bool aInheritHandle, int aCreationFlags, IntPtr aEnvironment, String aCurrentDirectory, ref STARTUPINFO aStartupInfo, out PROCESS_INFORMATION aProcessInformation);
 
-        [DllImport("advapi32.dll", EntryPoint = "DuplicateTokenEx")]
+        [DllImport("advapi32.dll", EntryPoint = "DuplicateTokenEx", SetLastError = true)]
         public extern static bool DuplicateTokenEx(IntPtr aExistingTokenHandle, uint aDesiredAccess, ref SECURITY_ATTRIBUTES laThreadAttributes, Int32 aTokenType, Int32 aImpersonationLevel, ref IntPtr aDuplicateTokenHandle);
 
         [DllImport("kernel32.dll", EntryPoint = "OpenProcess")]
@@ -156,6 +156,9 @@ namespace peldevio.co.uk
 
         [DllImport("userenv.dll", SetLastError = true)]
         private static extern bool CreateEnvironmentBlock(out IntPtr lpEnvironment, IntPtr hToken, bool bInherit);
+
+        [DllImport("userenv.dll", SetLastError = true)]
+        private static extern bool DestroyEnvironmentBlock(IntPtr lpEnvironment);
 
         #endregion
 
@@ -191,11 +194,20 @@ namespace peldevio.co.uk
                 lCmdLine = string.Format("{0} {1}", lCmdLine, aArgs);
             }
 
-            // The result is not checked; on failure the process id stays 0 and GetProcessById
-            // throws rather than returning null.
-            StartProcessEx(lCmdLine, (uint) aSession.SessionId, out lProcessInfo);
+            // On failure there is no process id, so null is returned, as when no process is
+            // started; the caller tries again.
+            if (!StartProcessEx(lCmdLine, (uint) aSession.SessionId, out lProcessInfo))
+            {
+                return null;
+            }
 
-            return Process.GetProcessById((int)lProcessInfo.dwProcessId);
+            Process lProcess = Process.GetProcessById((int)lProcessInfo.dwProcessId);
+
+            // The Process object holds its own handle, so the ones returned by the launch are closed.
+            CloseHandle(lProcessInfo.hThread);
+            CloseHandle(lProcessInfo.hProcess);
+
+            return lProcess;
         }
 
         /// <summary>
@@ -314,9 +326,7 @@ namespace peldevio.co.uk
                             UserLog.WriteLine("CreateProcessAsUser failed: " + Marshal.GetLastWin32Error());
                         }
 
-                        // The environment block is released with CloseHandle here rather than
-                        // DestroyEnvironmentBlock.
-                        CloseHandle(lEnvBlock);
+                        DestroyEnvironmentBlock(lEnvBlock);
                     }
                     else
                     {
