@@ -295,9 +295,15 @@ namespace CyreTro.MediaServer.Server
             {
                 iHttpPort = aValue;
                 UpdateUpnpBrowsableLocked();
-                iDevice.Modify((device) => {
-                    device.SetAttribute("Upnp.PresentationUrl", ":" + aValue + "//");
-                } );
+                // The presentation page is the configured one (the host's own page and port), so
+                // it is published again as it is, and only when one was configured.
+                if (iPresentationUrl != null)
+                {
+                    Uri uri = new Uri(iPresentationUrl);
+                    iDevice.Modify((device) => {
+                        device.SetAttribute("Upnp.PresentationUrl", ":" + uri.Port + uri.PathAndQuery);
+                    } );
+                }
             }
         }
 
@@ -342,9 +348,13 @@ namespace CyreTro.MediaServer.Server
             iWatchableThread.Execute(()=> {
                 iWatchableHttpPort.RemoveWatcher(this);
                 iAdapterAddressProvider.AdapterAddress.RemoveWatcher(this);
-                if (iWatchdog != null)
+                lock (iLock)
                 {
-                    iWatchdog.Dispose();
+                    if (iWatchdog != null)
+                    {
+                        iWatchdog.Dispose();
+                        iWatchdog = null;
+                    }
                 }
             } );
             // No call to iResourceManager.Dispose() required - iDevice.Dispose() makes it.
