@@ -64,7 +64,9 @@ namespace CyreTro.MediaServer.Server
                     return;
                 }
 
-                aStream.WriteLineLf(Answer(line), Encoding.UTF8);
+                // The closing empty line is written as bytes: WriteLineLf writes nothing for an
+                // empty answer (no match), which would leave the client waiting.
+                aStream.Write(Encoding.UTF8.GetBytes(Answer(line) + "\n"));
                 Process(aStream, aCallback);
             }, Encoding.UTF8);
         }

@@ -196,6 +196,9 @@ namespace Songbox.Tests
                 Assert.Equal(2, tracks.Count);
                 Assert.Contains("title=Red Song", tracks[0].Split('\t'));
 
+                writer.WriteLine("server where album.title = Nowhere");
+                Assert.Empty(ReadUntilEmpty(reader));
+
                 writer.WriteLine("server list nothing");
                 Assert.Equal(new[] { "error invalid request" }, ReadUntilEmpty(reader));
             }
