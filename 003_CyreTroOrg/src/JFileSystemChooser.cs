@@ -343,8 +343,9 @@ namespace CyreTro.Org
 
 			iLayoutDirectory.Add (iList);
 
-			// With no DefaultPath the first root opens. A last segment holding a dot is taken as a
-			// file name: for drive, docs, a.txt the tree opens at docs and the textbox gets a.txt.
+			// With no DefaultPath the first root opens. In OPENFILE a last segment holding a dot is
+			// taken as a file name: for drive, docs, a.txt the tree opens at docs and the textbox
+			// gets a.txt.
 			if (iRoot.Count() > 0)
 			{
 				if (string.IsNullOrEmpty(iOptions.DefaultPath))
@@ -355,7 +356,7 @@ namespace CyreTro.Org
 				{
 					var path = FileSystemHelper.GetDefaultPath(iRoot, FileSystemHelper.NormalizePath(iOptions.DefaultPath)).ToList();
 	
-					if (path.Count > 0 && path.Last().IndexOf(".") != -1)
+					if (iMode == JFileSystemChooserMode.OPENFILE && path.Count > 0 && path.Last().IndexOf(".") != -1)
 					{
 						var temp = path[path.Count - 1];
 						path = path.Take(path.Count - 1).ToList();
@@ -497,8 +498,8 @@ namespace CyreTro.Org
 
 					List<string> tmpList = FileSystemHelper.GetDefaultPath(iRoot, FileSystemHelper.NormalizePath(value)).ToList();
 	
-						
-					InitRoot(tmpList);
+					// A path under no root opens the first root, as Browse does.
+					InitRoot(tmpList.Count > 0 ? tmpList : new List<string> { iRoot.FirstOrDefault() });
 				}
 
 				iOptions.DefaultPath = value;

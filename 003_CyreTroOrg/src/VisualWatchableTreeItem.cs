@@ -21,15 +21,14 @@ namespace CyreTro.Org
 			
 			iContainer.Click += (s, e)=>{
 				
-				// Repeat clicks on the same row are ignored, so a double click does not step down
-				// twice.
+				// Repeat clicks on the same folder row are ignored, so a double click does not step
+				// down twice; a file row puts its name in the textbox on every click.
 				if (iCurrentWatchableTreeItem == null || iCurrentWatchableTreeItem != aWatchableTreeItem)
 				{
 		
-					iCurrentWatchableTreeItem = aWatchableTreeItem;
-
 					if (!aWatchableTreeItem.IsLeaf)
 					{
+						iCurrentWatchableTreeItem = aWatchableTreeItem;
 						aBrowser.Down(aWatchableTreeItem);
 					}
 					else

@@ -375,6 +375,54 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void ItunesChooserOpenWhenTheLocationLeavesEveryRootShowsTheFirstRootAndTakesTheFileClickedLast()
+        {
+            string other = Path.Combine(iHost.Root, "Other");
+            string library = Path.Combine(other, "library.xml");
+            File.WriteAllText(Path.Combine(other, "second.xml"), "<plist/>");
+            // Off, so no scan changes the location's status while the rows are walked.
+            iHost.Framework.Execute(() => iHost.Engine.SetItunesEnabled(false));
+            using (var tab = new PageTab(iHost.AppId))
+            {
+                Open(tab, "iTunes");
+                // A relative location lies under no root: the open dialog moves to the first root. In the one
+                // listing of Other, library.xml, second.xml and library.xml again are clicked.
+                Choose(tab, "Browse", RowsTo(library), aMark => iHost.Framework.Execute(() => iHost.Engine.SetItunesLocation("library.xml")), () =>
+                {
+                    foreach (string file in new[] { "second.xml", "library.xml" })
+                    {
+                        string label = tab.WaitFor("<span id='(\\d+)'>" + Regex.Escape(file) + "</span>").Groups[1].Value;
+                        tab.Send(tab.WaitFor("xappforms\\.add\\('(\\d+)','" + label + "'\\)").Groups[1].Value, "click");
+                    }
+                });
+                Wait(() => iHost.Engine.ItunesStatus.Value.Location == library);
+            }
+        }
+
+        [Fact]
+        public void LibraryChooserOpensInAMusicFolderWhoseNameHoldsADot()
+        {
+            string music = Path.Combine(iHost.Root, "Music.2");
+            Directory.CreateDirectory(music);
+            Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", music);
+            try
+            {
+                using (var tab = new PageTab(iHost.AppId))
+                {
+                    Open(tab, "Library");
+                    Choose(tab, "Add", new string[0]);
+                    Wait(() => iHost.Engine.Folders.Values.Any(f => f.Id == music));
+                    iHost.Framework.Execute(() => iHost.Engine.Remove(music));
+                    Wait(() => !iHost.Engine.Folders.Values.Any());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", null);
+            }
+        }
+
+        [Fact]
         public void MediaAppTileLinksRefreshesAndSwitchesTheAppOff()
         {
             bool refreshing = false;
