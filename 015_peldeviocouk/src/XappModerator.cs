@@ -49,8 +49,12 @@ namespace peldevio.co.uk
                                         iNextAction();
                                     }
                                     iNextAction = null;
-                                    iTimer.Dispose();
-                                    iTimer = null;
+                                    // Dispose may have run since the timer fired and ended it.
+                                    if (iTimer != null)
+                                    {
+                                        iTimer.Dispose();
+                                        iTimer = null;
+                                    }
                                 });
                         });
                     // Fires once, aDelay ms from now, e.g. 500 gives one trailing run after 500

@@ -423,6 +423,24 @@ namespace Songbox.Tests
         }
 
         [Fact]
+        public void ModeratorDisposedWhileItsTrailingRunIsQueuedRunsNothing()
+        {
+            int runs = 0;
+            iHost.Framework.Execute(() =>
+            {
+                var moderator = new XappModerator(iHost.Framework, 10);
+                moderator.Schedule(() => runs++, true);
+                moderator.Schedule(() => runs++, true);
+                // The timer fires meanwhile and queues its callback behind this action.
+                System.Threading.Thread.Sleep(500);
+                moderator.Dispose();
+            });
+            iHost.Framework.Execute(() => { });
+            Assert.Equal(1, runs);
+            Assert.Empty(iHost.Errors);
+        }
+
+        [Fact]
         public void MediaAppTileLinksRefreshesAndSwitchesTheAppOff()
         {
             bool refreshing = false;
