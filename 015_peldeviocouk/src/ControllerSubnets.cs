@@ -52,7 +52,9 @@ namespace peldevio.co.uk
             {
                 lock (iLock)
                 {
-                    return iCurrent;
+                    // Found in iWatchableSubnetList order on each read, so it stays an index into
+                    // Subnets however the list changes; -1 when no listed subnet is active.
+                    return iWatchableSubnetList.FindIndex(w => { ISubnetStatus s; return iSubnets.TryGetValue(w.Id, out s) && s != null && s.Active; });
                 }
             }
             set

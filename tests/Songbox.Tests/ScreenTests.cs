@@ -440,6 +440,38 @@ namespace Songbox.Tests
             Assert.Empty(iHost.Errors);
         }
 
+        private class SubnetStatus : ISubnetStatus
+        {
+            public string Name { get; set; }
+            public bool Active { get; set; }
+        }
+
+        [Fact]
+        public void NetworkChoiceFollowsTheActiveSubnetAsTheListChanges()
+        {
+            var current = new List<int>();
+            iHost.Framework.Execute(() =>
+            {
+                var subnets = new ControllerSubnets(iHost.Engine);
+                Func<string, bool, Watchable<ISubnetStatus>> subnet = (aId, aActive) => new Watchable<ISubnetStatus>(iHost.Framework, aId, new SubnetStatus { Name = aId, Active = aActive });
+                var a = subnet("10.0.1.0", false);
+                var b = subnet("10.0.2.0", true);
+                subnets.OrderedClose();
+                current.Add(subnets.Current);
+                subnets.OrderedAdd(a, 0);
+                subnets.OrderedAdd(b, 1);
+                subnets.OrderedRemove(a, 0);
+                current.Add(subnets.Current);
+                subnets.OrderedAdd(a, 0);
+                current.Add(subnets.Current);
+                subnets.OrderedMove(b, 1, 0);
+                current.Add(subnets.Current);
+                iHost.Engine.UpnpSubnets.RemoveWatcher(subnets);
+            });
+            // Closed: none; b after a is removed, after a is put before it, after it is moved first.
+            Assert.Equal(new[] { -1, 0, 1, 0 }, current);
+        }
+
         [Fact]
         public void MediaAppTileLinksRefreshesAndSwitchesTheAppOff()
         {
