@@ -39,6 +39,7 @@ namespace CyreTro.Org
         internal JSlider(IModuleControl aModuleControl, JSliderOptions aOptions)
             : base(aModuleControl, "<div id='{0}' data-ohj='ohjslider' data-maxvalue='{1}' data-minvalue='{2}' data-step='{3}' data-value='{4}'></div>", aModuleControl.Id, aOptions.MaxValue, aOptions.MinValue, aOptions.Step, aOptions.Value)
         {
+            iValue = aOptions.Value;
             // set up event handlers
             ControlRegisterEventHandler("dragging", OnDragging);
             ControlRegisterEventHandler("dragend", OnDragEnd);
