@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using CyreTro.Os.App;
 
 namespace CyreTro.Org
@@ -23,11 +24,11 @@ namespace CyreTro.Org
         }
 
         /// <summary>
-        /// The placeholder is placed in a single-quoted attribute unescaped, so a quote in it ends
-        /// the attribute early.
+        /// The placeholder is HTML-encoded into its single-quoted attribute, so a quote in it stays
+        /// text.
         /// </summary>
         internal CoreTextbox(IModuleControl aModuleControl, string aPlaceholder)
-            : base(aModuleControl, "<input id='{0}' type='text' placeholder='{1}' />", aModuleControl.Id, aPlaceholder)
+            : base(aModuleControl, "<input id='{0}' type='text' placeholder='{1}' />", aModuleControl.Id, WebUtility.HtmlEncode(aPlaceholder))
         {
             Initialise(aPlaceholder);
         }
