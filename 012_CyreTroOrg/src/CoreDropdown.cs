@@ -20,15 +20,19 @@ namespace CyreTro.Org
             // control.
             iValues = new Dictionary<string, string>(aValues);
             UpdateValues();
+
+            // The page reports the chosen key as "value".
+            ControlRegisterEventHandler("change", OnChange);
+            ControlEval(string.Format("{0}.on('change',function(){{xappforms.tx('{1}','change',[['value',$(this).val()]]);}});", iSelector, Id));
         }
 
         /// <summary>
         /// Each entry becomes a two-item array of key then display text; for {"a":"Apple"} that
-        /// gives [["a","Apple"]].
+        /// gives [["a","Apple"]], sent to the page as the select's options.
         /// </summary>
         private void UpdateValues()
         {
-            new JsonArray(
+            JsonArray values = new JsonArray(
                 iValues.Select(
                     kvp =>
                     {
@@ -37,6 +41,7 @@ namespace CyreTro.Org
                         jsonValue.Add(new JsonString(kvp.Value));
                         return jsonValue;
                     }));
+            ControlEval(string.Format("{0}.empty().append($.map({1},function(v){{return $('<option/>').val(v[0]).text(v[1]);}}));", iSelector, values.Serialise()));
         }
 
         /// <summary>
