@@ -21,9 +21,7 @@ namespace peldevio.co.uk
 		{
 			iWatchable = aWatchable;
 
-			// The aModerationDelay parameter is not used here; the moderator is always created
-			// with 3000.
-			iModerator = new XappModerator(aWatchable.WatchableThread, 3000);
+			iModerator = new XappModerator(aWatchable.WatchableThread, aModerationDelay);
 		}
 
 		/// <summary>

@@ -162,11 +162,11 @@ namespace peldevio.co.uk
 
 			// The label text changes only when scanning or deleting starts. If both start
 			// together, "Scanning" wins because it is checked first.
-			if (aPrevious == null || aTile.IsScanning && !aPrevious.IsScanning)
+			if (aTile.IsScanning && (aPrevious == null || !aPrevious.IsScanning))
 			{
 				iRefreshLabel.Text = kRefreshText;
 			}
-			else if (aPrevious == null || aTile.IsDeleting && !aPrevious.IsDeleting)
+			else if (aTile.IsDeleting && (aPrevious == null || !aPrevious.IsDeleting))
 			{
 				iRefreshLabel.Text = kDeleteText;
 			}
