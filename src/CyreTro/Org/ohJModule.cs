@@ -25,10 +25,10 @@ namespace CyreTro.Org
 
             // Resources are served from the "http" subfolder next to the .depends file, so every
             // relative path in Initialise is resolved against that folder.
-            var file = Path.Combine(aPath, "http");
+            var folder = Path.Combine(aPath, "http");
             // aRoot is passed through so the folder can strip the module's url prefix before
             // looking up a file on disk.
-            iResourceFolder = new ResourceFolder(file, types, aRoot);
+            iResourceFolder = new ResourceFolder(folder, types, aRoot);
         }
 
         /// <summary>
