@@ -358,9 +358,9 @@ namespace CyreTro.Org
 	
 					if (iMode == JFileSystemChooserMode.OPENFILE && path.Count > 0 && path.Last().IndexOf(".") != -1)
 					{
-						var temp = path[path.Count - 1];
+						var fileName = path[path.Count - 1];
 						path = path.Take(path.Count - 1).ToList();
-						iTextboxText = temp;
+						iTextboxText = fileName;
 					}
 
 					if (path.Count > 0)
@@ -496,10 +496,10 @@ namespace CyreTro.Org
 				{
 					DisposeRoot();
 
-					List<string> tmpList = FileSystemHelper.GetDefaultPath(iRoot, FileSystemHelper.NormalizePath(value)).ToList();
+					List<string> path = FileSystemHelper.GetDefaultPath(iRoot, FileSystemHelper.NormalizePath(value)).ToList();
 	
 					// A path under no root opens the first root, as Browse does.
-					InitRoot(tmpList.Count > 0 ? tmpList : new List<string> { iRoot.FirstOrDefault() });
+					InitRoot(path.Count > 0 ? path : new List<string> { iRoot.FirstOrDefault() });
 				}
 
 				iOptions.DefaultPath = value;
