@@ -80,14 +80,14 @@ namespace CyreTro.Org
         /// </summary>
         public void SetPath(IEnumerable<string> aPath)
         {
-            List<string> xTemp = aPath.ToList();
+            List<string> xFullPath = aPath.ToList();
             // The root is inserted at index 0, so crumb index n in the browser matches path
             // element n-1.
-            xTemp.Insert(0, iRoot);
+            xFullPath.Insert(0, iRoot);
             
             JsonArray xJson = new JsonArray(
                 
-                xTemp.Select(path => {
+                xFullPath.Select(path => {
                         JsonObject xPair = new JsonObject();
                         // Backslashes become forward slashes for both value and name. The stored
                         // iValue keeps the caller's original strings.
@@ -120,10 +120,10 @@ namespace CyreTro.Org
         public IEnumerable<string> GetFullPath()
         { 
             // Throws if called before SetPath, because iValue is null then.
-            List<string> xTemp = iValue.ToList();
-            xTemp.Insert(0, iRoot);
+            List<string> xFullPath = iValue.ToList();
+            xFullPath.Insert(0, iRoot);
 
-            return xTemp;
+            return xFullPath;
         }
         
         /// <summary>
