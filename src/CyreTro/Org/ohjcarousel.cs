@@ -69,10 +69,10 @@ namespace CyreTro.Org
 
         private void OnChange(IDictionary<string, string> aProperties)
         {
-            int r;
-            if (!string.IsNullOrEmpty(aProperties["index"]) && int.TryParse(aProperties["index"], out r))
+            int index;
+            if (!string.IsNullOrEmpty(aProperties["index"]) && int.TryParse(aProperties["index"], out index))
             {
-                iIndex = r;
+                iIndex = index;
             }
 
             if (iChange != null)
@@ -83,12 +83,12 @@ namespace CyreTro.Org
 
         private void OnBeforeChange(IDictionary<string, string> aProperties)
         {
-            int r;
+            int index;
             // Before a change completes, Index already holds the index sent with beforechange, so
             // handlers see that value. An empty or unparsable index leaves Index unchanged.
-            if (!string.IsNullOrEmpty(aProperties["index"]) && int.TryParse(aProperties["index"], out r))
+            if (!string.IsNullOrEmpty(aProperties["index"]) && int.TryParse(aProperties["index"], out index))
             {
-                iIndex = r;
+                iIndex = index;
             }
 
             if (iBeforeChange != null)
