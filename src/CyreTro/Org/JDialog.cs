@@ -190,9 +190,9 @@ namespace CyreTro.Org
             }
         }
 
-        public void Add(IControl aIControl)
+        public void Add(IControl aControl)
         {
-            ControlAdd(aIControl);
+            ControlAdd(aControl);
         }
         
         public void Clear()
