@@ -114,7 +114,7 @@ namespace CyreTro.Org
         /// Position is lowercased and the other strings are inserted as they are. None of them is
         /// HTML-encoded, so a quote in a value ends the attribute early.
         /// </summary>
-        internal JDialog(IModuleControl aModuleControl, JDialogOptions aOptions) : base(aModuleControl, "<div id='{0}' data-ohj='ohjdialog' data-openbtnselector='{1}' data-closebtnselector='{2}' data-modal='{3}' data-position='{4}' data-backdropcssclass='{5}' data-parentselector='{6}' data-anchor='{7}'></div>", aModuleControl.Id, aOptions.OpenBtnSelector, aOptions.CloseBtnSelector,  aOptions.Modal.ToString().ToLower(), aOptions.Position.ToString().ToLower(), aOptions.BackDropCssClass, aOptions.ParentSelector, aOptions.Anchor) {
+        internal JDialog(IModuleControl aModuleControl, JDialogOptions aOptions) : base(aModuleControl, "<div id='{0}' data-ohj='ohjdialog' data-openbtnselector='{1}' data-closebtnselector='{2}' data-modal='{3}' data-position='{4}' data-backdropcssclass='{5}' data-parentselector='{6}' data-anchor='{7}'></div>", aModuleControl.Id, aOptions.OpenBtnSelector, aOptions.CloseBtnSelector,  aOptions.Modal.ToString().ToLower(), aOptions.Position.ToLower(), aOptions.BackDropCssClass, aOptions.ParentSelector, aOptions.Anchor) {
             ControlEval(string.Format("{0}.decoratePlugin()", iSelector));
                         
             // Handlers are registered even when no one subscribes. isOpen is only kept in step

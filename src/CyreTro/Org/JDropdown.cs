@@ -127,7 +127,7 @@ namespace CyreTro.Org
                 JsonArray xJson = new JsonArray(value.Select(item => 
                     {
                         JsonObject xItem = new JsonObject();
-                        xItem.Add("value", (long)counter++);
+                        xItem.Add("value", counter++);
                         xItem.Add("name", item);
                         return xItem;
                     }

@@ -9,7 +9,7 @@ namespace CyreTro.Org
 	public class JIcon : Control
 	{
 		internal JIcon(IModuleControl aModuleControl, string aIcon)
-			: base(aModuleControl, "<i id='{0}' class='{1}'></i>", aModuleControl.Id, aIcon.ToString())
+			: base(aModuleControl, "<i id='{0}' class='{1}'></i>", aModuleControl.Id, aIcon)
 		{
 		}
 	}
