@@ -69,7 +69,7 @@ namespace CyreTro.Org
         /// </summary>
         private void OnToggle(IDictionary<string, string> aProperties)
         {
-            iValue = ((!String.IsNullOrEmpty(aProperties["value"]) && aProperties["value"].ToLower() == "true") ? true : false);
+            iValue = (!String.IsNullOrEmpty(aProperties["value"]) && aProperties["value"].ToLower() == "true");
             if (iToggle != null)
             {
                 iToggle(this, new EventArgs());
@@ -273,7 +273,7 @@ namespace CyreTro.Org
             if ((valid != iValid) || aForce)
             {
                 iValid = valid;
-                DoAction("setValid", String.Format("{0}", (iValid ? "true" : "false")));
+                DoAction("setValid", (iValid ? "true" : "false"));
             }
         }
 
