@@ -200,8 +200,7 @@ namespace CyreTro.Org
 
         private void Initialise(JTextboxOptions aOptions)
         {
-            // Also see the existing note: the server-side text starts empty no matter what the
-            // page shows.
+            // The server-side text starts empty no matter what the page shows.
             iText = String.Empty; //*All* virtual controls *must* be initialised with empty text, putting string.empty in constructor does not have desired effect.
             iPlaceholder = aOptions.Placeholder;
 
