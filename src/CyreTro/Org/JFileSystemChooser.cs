@@ -294,7 +294,7 @@ namespace CyreTro.Org
 			IContainerControl rootContainer = iXappTabHandler.CreateContainer()
 															 .WithClass("ohjfilesystemchooser-drives");
 
-			iDrives = iJModuleTabHandler.CreateDropdown( new JDropdownOptions(){ LabelText = iOptions.SeletctDriveText});
+			iDrives = iJModuleTabHandler.CreateDropdown( new JDropdownOptions(){ LabelText = iOptions.SelectDriveText});
 
 			iDrives.Items = roots;
 

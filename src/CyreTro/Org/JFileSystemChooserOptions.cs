@@ -15,7 +15,7 @@ namespace CyreTro.Org
 			
 			BrowseBtnText = "Browse...";
 			SelectFileText = "File name:";
-			SeletctDriveText = "Select a drive...";
+			SelectDriveText = "Select a drive...";
 			SaveBtnText = "<i class='icon-ok'></i> Save";
 			OpenBtnText = "<i class='icon-ok'></i> Open";
 			CancelBtnText = "<i class='icon-remove'></i> Cancel";
@@ -36,7 +36,7 @@ namespace CyreTro.Org
 		public string SearchPattern{ get; set; }
 		public string NoFileSelectedText { get; set; }
 		public string DefaultPath { get; set; }
-		public string SeletctDriveText { get; set; }
+		public string SelectDriveText { get; set; }
 
 		/// <summary>
 		/// Double rather than int because it goes straight to WatchableTreeFileSystem.
