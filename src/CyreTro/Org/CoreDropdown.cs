@@ -48,9 +48,9 @@ namespace CyreTro.Org
         /// Called with the properties sent from the page; the selected key is read from "value", so
         /// that entry must be present.
         /// </summary>
-        private void OnChange(IDictionary<string, string> aValue)
+        private void OnChange(IDictionary<string, string> aProperties)
         {
-            iValue = aValue["value"];
+            iValue = aProperties["value"];
 
             var handler = Change;
 
