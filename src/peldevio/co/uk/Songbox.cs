@@ -138,7 +138,7 @@ namespace peldevio.co.uk
                 {
                     // When the current user has no library, the largest library file under any
                     // user profile wins; ties keep the first one found.
-                    long largestFile = 0;
+                    long largestLength = 0;
                     DirectoryInfo root = new DirectoryInfo(aUsersRoot);
                     foreach (var user in root.GetDirectories())
                     {
@@ -153,10 +153,10 @@ namespace peldevio.co.uk
                             try
                             {
                                 var itunesLibraryFileInfo = new FileInfo(itunesMusicLibraryfilename);
-                                if (itunesLibraryFileInfo.Length > largestFile)
+                                if (itunesLibraryFileInfo.Length > largestLength)
                                 {
                                     location = itunesMusicLibraryfilename;
-                                    largestFile = itunesLibraryFileInfo.Length;
+                                    largestLength = itunesLibraryFileInfo.Length;
                                 }
                             }
                             catch
