@@ -362,11 +362,11 @@ namespace peldevio.co.uk
 
             // Rethrowing on a new thread turns a framework error into an unhandled exception, so
             // the process's crash handling runs after the error has been logged above.
-            Thread nullReferenceException = new Thread(delegate()
+            Thread rethrowThread = new Thread(delegate()
             {
                 throw new ApplicationException("Unhandled framework exception", e);
             });
-            nullReferenceException.Start();
+            rethrowThread.Start();
         }
     }
 
