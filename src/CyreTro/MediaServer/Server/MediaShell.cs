@@ -581,9 +581,9 @@ namespace CyreTro.MediaServer.Server
         private void CommandLanguageAvailableSortCultures(IEnumerable<IToken> aTokens)
         {
             // show all available sort cultures
-            foreach (var name in iEngine.GetSortCultures())
+            foreach (var culture in iEngine.GetSortCultures())
             {
-                WriteLine(name.Name);
+                WriteLine(culture.Name);
             }
         }
 
