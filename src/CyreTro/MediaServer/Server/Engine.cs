@@ -631,8 +631,7 @@ namespace CyreTro.MediaServer.Server
         /// </summary>
         public IEnumerable<IDatum> Query(string aRequest)
         {
-            var r = iTagManager.DeserialiseRequest(aRequest);
-            return Query(r);
+            return Query(iTagManager.DeserialiseRequest(aRequest));
         }
 
         public bool SetBrowsePort(string aValue)

@@ -186,9 +186,7 @@ namespace CyreTro.MediaServer.Server
                 return items;
             }
 
-            var datum = Enumerate(set);
-            datum = Sort(datum, aRequest.SortTags);
-            return datum;
+            return Sort(Enumerate(set), aRequest.SortTags);
         }
 
         private DatumAdvancedSortHandler GetSortHandler(IEnumerable<ITag> aSortTags)
@@ -210,8 +208,7 @@ namespace CyreTro.MediaServer.Server
             var handler = GetSortHandler(aSortTags);
             // ToList materialises the sort so cached results are not re-sorted on each
             // enumeration.
-            var list = aList.OrderBy(handler.Selector).ToList();
-            return list;
+            return aList.OrderBy(handler.Selector).ToList();
         }
 
         public void Precache(IRequest aRequest)
