@@ -26,7 +26,7 @@ namespace CyreTro.MediaServer.Client
         private List<String> iLocation;
         private List<ViewableDatum> iHomePage;
         private List<ViewableDatum> iPage;
-        private int iProfileEntryIndex;
+        private int iHomeEntryIndex;
         private bool iLeaf;
 
         public Browser(IQueryHandler aQueryHandler, IBrowseTree aBrowseTree)
@@ -258,14 +258,14 @@ namespace CyreTro.MediaServer.Client
             // browse steps. An index past the end throws from ElementAt.
             if (iLocation.Count == 0)
             {
-                iProfileEntryIndex = aEntry;
-                IBrowseChild child = iMirror.Value.ElementAt(iProfileEntryIndex);
+                iHomeEntryIndex = aEntry;
+                IBrowseChild child = iMirror.Value.ElementAt(iHomeEntryIndex);
                 iLocation.Add(child.Name);
             }
             else
             {
                 ViewableDatum viewableDatum = iPage.ElementAt(aEntry);
-                IBrowseChild child = iMirror.Value.ElementAt(iProfileEntryIndex);
+                IBrowseChild child = iMirror.Value.ElementAt(iHomeEntryIndex);
                 // The step is read before the Add because it depends on the current depth. With
                 // Location ["Albums"] the count is 1, so step 0 gives the tag whose value in the
                 // chosen datum becomes the second entry.
@@ -343,8 +343,8 @@ namespace CyreTro.MediaServer.Client
             }
             else
             {
-                IBrowseChild child = iMirror.Value.ElementAt(iProfileEntryIndex);
-                // The first entry names the child already selected by iProfileEntryIndex, so only
+                IBrowseChild child = iMirror.Value.ElementAt(iHomeEntryIndex);
+                // The first entry names the child already selected by iHomeEntryIndex, so only
                 // the tag values after it describe the node.
                 IEnumerable<string> path = iLocation.Skip(1);
                 IBrowseNode node = child.CreateBrowseNode(path);
