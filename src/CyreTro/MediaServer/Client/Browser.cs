@@ -351,8 +351,7 @@ namespace CyreTro.MediaServer.Client
                 IRequest request = node.CreateRequest();
                 // A request with no tag to list returns items, which makes this a leaf page.
                 iLeaf = request.ListTag == null;
-                Page browsePage = new Page(iQueryHandler, request);
-                iPage = browsePage.Value;
+                iPage = new Page(iQueryHandler, request).Value;
             }
 
             if (leaf != iLeaf && PropertyChanged != null)
