@@ -138,16 +138,16 @@ namespace CyreTro.MediaServer.Server
         /// Stores the raw value and publishes the expanded one, so passing "" switches back to the
         /// generated default name.
         /// </summary>
-        public void SetFriendlyName(string aValue)
+        public void SetFriendlyName(string aName)
         {
-            if (aValue == null)
+            if (aName == null)
             {
                 throw new ArgumentNullException("aName");
             }
             lock (iLock)
             {
-                iSettings["friendly-name"] = aValue;
-                string friendlyName = ExpandFriendlyName(aValue);
+                iSettings["friendly-name"] = aName;
+                string friendlyName = ExpandFriendlyName(aName);
                 iDevice.Modify(device => {
                     device.SetAttribute("Upnp.FriendlyName", friendlyName);
                 } );
