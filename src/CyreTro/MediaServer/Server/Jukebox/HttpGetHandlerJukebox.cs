@@ -102,29 +102,28 @@ namespace CyreTro.MediaServer.Server.Jukebox
 
 		private void WriteAlbumHtml(XmlWriter aXmlWriter, IJukeboxAlbum aAlbum)
 		{
-		    XmlWriter writer = aXmlWriter;
-            writer.WriteStartElement("div");
+            aXmlWriter.WriteStartElement("div");
 
-            writer.WriteStartElement("section");
+            aXmlWriter.WriteStartElement("section");
 
-            writer.WriteElementString("h1", aAlbum.AlbumMetadata.Name);
+            aXmlWriter.WriteElementString("h1", aAlbum.AlbumMetadata.Name);
 
-            writer.WriteElementString("p", aAlbum.AlbumMetadata.Artist);
+            aXmlWriter.WriteElementString("p", aAlbum.AlbumMetadata.Artist);
 
-            writer.WriteElementString("p", aAlbum.JukeboxCode.ToString());
+            aXmlWriter.WriteElementString("p", aAlbum.JukeboxCode.ToString());
 
-            writer.WriteStartElement("ol");
+            aXmlWriter.WriteStartElement("ol");
             foreach (IBrowsableDatum track in aAlbum.Tracks)
             {
                 IMetadatum metadatumTitle = track.Metadata.FirstOrDefault(x => x.Tag == iTagManager.Audio.Title);
                 string title = metadatumTitle == null ? "-" : metadatumTitle.Value;
-                writer.WriteElementString("li", title);
+                aXmlWriter.WriteElementString("li", title);
             }
-            writer.WriteEndElement();
+            aXmlWriter.WriteEndElement();
 
-            writer.WriteEndElement();
+            aXmlWriter.WriteEndElement();
 
-            writer.WriteEndElement();
+            aXmlWriter.WriteEndElement();
 		}
 
 		private bool HandleRequestGetPresetByCode(IHttpEnvironment aEnvironment, int aCode)
