@@ -37,7 +37,7 @@ namespace CyreTro.MediaServer.Server.Jukebox
 
             Func<IDatum, ITag, string> firstValueOrEmpty = (datum, tag) => valueOrEmpty(datum.First(tag));
 
-            List<JukeboxAlbum> albums = result.Select(albumWithId => new JukeboxAlbum(
+            return result.Select(albumWithId => new JukeboxAlbum(
                 albumWithId.jukeboxCode,
                 GetAlbumFromCode(albumWithId.jukeboxCode),
                 new BrowsableContainer(
@@ -48,8 +48,6 @@ namespace CyreTro.MediaServer.Server.Jukebox
                     aArtist: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.AlbumArtist),
                     aDescription: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Description),
                     aArtwork: firstValueOrEmpty(albumWithId.datum, iTagManager.Audio.Artwork)))).ToList();
-
-            return albums;
         }
 
         public IEnumerable<IBrowsableDatum> GetAlbumFromCode(int aCode)
@@ -64,16 +62,13 @@ namespace CyreTro.MediaServer.Server.Jukebox
             // Track ids are numbered from 1 in the order the query returns them. For example, the
             // second track of code 42 is "jukebox/42/2". This is deferred, so every enumeration
             // runs the query again.
-            var tracks = response.Select((datum, i) => new BrowsableDatum
+            return response.Select((datum, i) => new BrowsableDatum
                 (
                     aId: parentId + "/" + (i + 1),
                     aParentId: parentId,
                     aUpdateId: updateId,
                     aMetadata: datum.Metadata
                 ));
-
-
-            return tracks;
         }
 
         private class JukeboxAlbum : IJukeboxAlbum
