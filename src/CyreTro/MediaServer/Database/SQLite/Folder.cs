@@ -52,8 +52,8 @@ namespace CyreTro.MediaServer.Database.SQLite
         /// </summary>
         public static void UpdateHash(IFolder aFolder, string aHash)
         {
-            Folder c = aFolder as Folder;
-            c.iHash = aHash;
+            Folder folder = aFolder as Folder;
+            folder.iHash = aHash;
         }
 
         #region IFolder Members
