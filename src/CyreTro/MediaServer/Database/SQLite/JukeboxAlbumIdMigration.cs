@@ -115,14 +115,14 @@ namespace CyreTro.MediaServer.Database.SQLite
         {
             int oldIndex = aStartIndex + aCount - 1;
             // Target for the last old id in the range. A count of zero leaves the loop unentered.
-            long newIndex = aNewStartId + aCount - 1;
+            long newId = aNewStartId + aCount - 1;
 
             while (oldIndex >= aStartIndex)
             {
-                RenumberAlbumId(aUpdateCommand, aOldAlbumIds[oldIndex], newIndex, aExceptionWrapper);
+                RenumberAlbumId(aUpdateCommand, aOldAlbumIds[oldIndex], newId, aExceptionWrapper);
 
                 oldIndex--;
-                newIndex--;
+                newId--;
             }
         }
 
@@ -133,14 +133,14 @@ namespace CyreTro.MediaServer.Database.SQLite
         private static void RenumberForwards(UpdateCommand aUpdateCommand, List<Int64> aOldAlbumIds, int aStartIndex, int aCount, long aNewStartId, Func<Exception, Exception> aExceptionWrapper)
         {
             int oldIndex = aStartIndex;
-            long newIndex = aNewStartId;
+            long newId = aNewStartId;
 
             while (oldIndex != aStartIndex + aCount)
             {
-                RenumberAlbumId(aUpdateCommand, aOldAlbumIds[oldIndex], newIndex, aExceptionWrapper);
+                RenumberAlbumId(aUpdateCommand, aOldAlbumIds[oldIndex], newId, aExceptionWrapper);
 
                 oldIndex++;
-                newIndex++;
+                newId++;
             }
         }
 
