@@ -28,8 +28,7 @@ namespace CyreTro.MediaServer.Server
             try
             {
                 DateTime date = DateTime.Parse(aDateTime).ToUniversalTime();
-                bool past = (date < iNow);
-                return past;
+                return date < iNow;
             }
             catch
             {
@@ -43,8 +42,7 @@ namespace CyreTro.MediaServer.Server
             try
             {
                 DateTime date = DateTime.Parse(aDateTime).ToUniversalTime();
-                bool future = (date > iNow);
-                return future;
+                return date > iNow;
             }
             catch
             {
