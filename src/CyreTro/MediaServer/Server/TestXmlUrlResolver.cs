@@ -18,8 +18,8 @@ namespace CyreTro.MediaServer.Server
             // Disposing the reader closes the underlying response stream.
             using (StreamReader reader = new StreamReader(data as Stream))
             {
-                string stream = reader.ReadToEnd();
-                return new MemoryStream(Encoding.UTF8.GetBytes(stream), false);
+                string text = reader.ReadToEnd();
+                return new MemoryStream(Encoding.UTF8.GetBytes(text), false);
             }
         }
     }
