@@ -19,7 +19,7 @@ namespace CyreTro.MediaServer.Server
         {
             iMediaApp = aMediaApp;
             iMediaAppDatum = aMediaAppDatum;
-            Boolean h = false;
+            Boolean hasArtwork = false;
 
             iMetadata = new List<IMetadatum>();
             foreach (IMediaAppMetadatum i in iMediaAppDatum.Metadata)
@@ -49,7 +49,7 @@ namespace CyreTro.MediaServer.Server
                             // pointing at the cached copies.
                             String s = "/mediaapp/" + iMediaApp.Id + "/" + i.Value.Hash();
                             iMetadata.Add(new Metadatum(t, s));
-                            h = true;
+                            hasArtwork = true;
                         }
                     }
                     else
@@ -60,7 +60,7 @@ namespace CyreTro.MediaServer.Server
             }
             // If no non-empty artwork was present, the parent's artwork is used, which may be
             // null.
-            if (!h)
+            if (!hasArtwork)
             {
                 iMetadata.Add(new Metadatum(aTagManager.Audio.Artwork, aParentArtwork));
             }
