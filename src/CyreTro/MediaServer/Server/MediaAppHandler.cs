@@ -302,9 +302,9 @@ namespace CyreTro.MediaServer.Server
             }
             IMediaAppContainer c = LoadContainer(aLink);
             artwork = GetArtwork(c, aParent);
-            List<IMediaAppLink> l = new List<IMediaAppLink>();
-            List<IBrowsableNode> n = new List<IBrowsableNode>();
-            List<IBrowsableNodeObject> o = new List<IBrowsableNodeObject>();
+            List<IMediaAppLink> links = new List<IMediaAppLink>();
+            List<IBrowsableNode> placeholders = new List<IBrowsableNode>();
+            List<IBrowsableNodeObject> children = new List<IBrowsableNodeObject>();
 
             IMediaAppDatum datum;
             IMediaAppLink link;
@@ -313,32 +313,32 @@ namespace CyreTro.MediaServer.Server
                 datum = m as IMediaAppDatum;
                 if (datum != null)
                 {
-                    o.Add(new HandlerBrowsableNodeDatum(iMediaApp, datum, iTagManager, artwork));
+                    children.Add(new HandlerBrowsableNodeDatum(iMediaApp, datum, iTagManager, artwork));
                 }
                 else
                 {
                     link = m as IMediaAppLink;
                     if (link != null)
                     {
-                        l.Add(link);
+                        links.Add(link);
                         // Child links get an "Awaiting download" placeholder so the parent's
                         // children can be browsed before recursion reaches them.
-                        n.Add(new BrowsableNode(iMediaApp.Id + link.Id, id, "Awaiting download", null, null, artwork));
-                        o.Add(new BrowsableNodeContainer(iMediaApp.Id + link.Id));
+                        placeholders.Add(new BrowsableNode(iMediaApp.Id + link.Id, id, "Awaiting download", null, null, artwork));
+                        children.Add(new BrowsableNodeContainer(iMediaApp.Id + link.Id));
                     }
                 }
             }
             using (IAtomic t = iBrowsableNodeManager.CreateTransaction()) 
             {
-                iBrowsableNodeManager.Add(t, n);
+                iBrowsableNodeManager.Add(t, placeholders);
                 iBrowsableNodeManager.Update(t, id);
             }
-            Int32 total = l.Count();
+            Int32 total = links.Count();
             Int32 count = 0;
             HandlerBrowsableNodeDownloading g;
-            foreach (IMediaAppLink i in l)
+            foreach (IMediaAppLink i in links)
             {
-                g = new HandlerBrowsableNodeDownloading(iMediaApp, c, aParent, artwork, o, ++count, total);
+                g = new HandlerBrowsableNodeDownloading(iMediaApp, c, aParent, artwork, children, ++count, total);
                 using (IAtomic t = iBrowsableNodeManager.CreateTransaction())
                 {
                     iBrowsableNodeManager.Remove(t, id);
