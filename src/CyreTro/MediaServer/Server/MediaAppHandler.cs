@@ -347,7 +347,7 @@ namespace CyreTro.MediaServer.Server
                 }
                 Initialise(i, c);
             }
-            HandlerBrowsableNodePopulated p = new HandlerBrowsableNodePopulated(iMediaApp, c, aParent, artwork, o);
+            HandlerBrowsableNodePopulated p = new HandlerBrowsableNodePopulated(iMediaApp, c, aParent, artwork, children);
             using (IAtomic t = iBrowsableNodeManager.CreateTransaction())
             {
                 iBrowsableNodeManager.Remove(t, id);
@@ -632,7 +632,7 @@ namespace CyreTro.MediaServer.Server
                     if (!iQueued)
                     {
                         iQueued = true;
-                        iDownloadTimer.Change(-1, -1);
+                        iDownloadTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         iProcessingThread.Schedule(Process);
                     }
                 }
