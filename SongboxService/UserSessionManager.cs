@@ -361,7 +361,7 @@ namespace peldevio.co.uk
             var lSessions = new List<UserSession>();
 
             IntPtr lSessionPointer = IntPtr.Zero;
-            IntPtr lUserName = IntPtr.Zero;
+            IntPtr lUser = IntPtr.Zero;
             IntPtr lDomain = IntPtr.Zero;
             Int32 lCount = 0;
 
@@ -387,20 +387,20 @@ namespace peldevio.co.uk
                     {
                         // Return values are ignored; each buffer is freed with WTSFreeMemory after
                         // it is converted to a string.
-                        WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, lInfo.SessionID, WTS_INFO_CLASS.WTSUserName, out lUserName, out lBytesReturned);
+                        WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, lInfo.SessionID, WTS_INFO_CLASS.WTSUserName, out lUser, out lBytesReturned);
                         WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, lInfo.SessionID, WTS_INFO_CLASS.WTSDomainName, out lDomain, out lBytesReturned);
 
                         var lDomainName = Marshal.PtrToStringAnsi(lDomain);
-                        var lUserName1 = Marshal.PtrToStringAnsi(lUserName);
+                        var lUserName = Marshal.PtrToStringAnsi(lUser);
 
                         // Active sessions with no signed-in user report empty names and are
                         // skipped.
-                        if (lDomainName != string.Empty && lUserName1 != string.Empty)
+                        if (lDomainName != string.Empty && lUserName != string.Empty)
                         {
-                            lSessions.Add(new UserSession { SessionId = lInfo.SessionID, Username = string.Format("{0}\\{1}", lDomainName, lUserName1), IsConsole = (lInfo.SessionID == lConsoleSessionId)});
+                            lSessions.Add(new UserSession { SessionId = lInfo.SessionID, Username = string.Format("{0}\\{1}", lDomainName, lUserName), IsConsole = (lInfo.SessionID == lConsoleSessionId)});
                         }
 
-                        WTSFreeMemory(lUserName);
+                        WTSFreeMemory(lUser);
                         WTSFreeMemory(lDomain);
                     }
                 }
