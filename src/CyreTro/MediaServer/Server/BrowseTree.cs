@@ -251,8 +251,8 @@ namespace CyreTro.MediaServer.Server
 
                         if( node != null )
                         {
-                            IRequest require = node.CreateRequest();
-                            IEnumerable<IDatum> items = iQueryHandler.Query(require);
+                            IRequest request = node.CreateRequest();
+                            IEnumerable<IDatum> items = iQueryHandler.Query(request);
 
                             // The item is found by running the parent node's query and matching
                             // the global hash tag. The first match wins.
@@ -384,16 +384,16 @@ namespace CyreTro.MediaServer.Server
 
                     if( node != null )
                     {
-                        IRequest require = node.CreateRequest();
-                        IEnumerable<IDatum> items = iQueryHandler.Query(require);
+                        IRequest request = node.CreateRequest();
+                        IEnumerable<IDatum> items = iQueryHandler.Query(request);
                         List<IBrowsableObject> containers = new List<IBrowsableObject>();
 
                         // A request with a list tag lists distinct values as sub-containers.
                         // Without a list tag the node is a leaf and its rows are returned as items
                         // keyed by hash.
-                        if( require.ListTag != null )
+                        if( request.ListTag != null )
                         {
-                            if( require.ListTag == iTagManager.Audio.Album )
+                            if( request.ListTag == iTagManager.Audio.Album )
                             {
                                 foreach( IDatum datum in items )
                                 {
@@ -432,7 +432,7 @@ namespace CyreTro.MediaServer.Server
                             {
                                 foreach( IDatum datum in items )
                                 {
-                                    IMetadatum met = datum.First(require.ListTag);
+                                    IMetadatum met = datum.First(request.ListTag);
 
                                     if( met != null )
                                     {
@@ -444,7 +444,7 @@ namespace CyreTro.MediaServer.Server
                                         string pId = kId + "/" + aId;
                                         string nId = kId + "/" + child.Serialise();
 
-                                        string path = iContainerArtworkPathProvider.CreatePath(require.ListTag, val);
+                                        string path = iContainerArtworkPathProvider.CreatePath(request.ListTag, val);
 
                                         var container = new BrowsableContainer(nId, pId, iUpdateId,
                                             val, null, null, path);
@@ -597,11 +597,11 @@ namespace CyreTro.MediaServer.Server
                     if (name == null)
                         break;
 
-                    string fields = reader.ReadLine();
-                    if (fields == null)
+                    string map = reader.ReadLine();
+                    if (map == null)
                         break;
 
-                    iTree.AddBrowseChild(name, fields);
+                    iTree.AddBrowseChild(name, map);
                 }
             }
         }
@@ -713,8 +713,8 @@ namespace CyreTro.MediaServer.Server
                 // queries.
                 CheckTerminate();
                 IBrowseNode node = child.CreateBrowseNode(location);
-                var require = node.CreateRequest();
-                iPrecacheHandler.Precache(require);
+                var request = node.CreateRequest();
+                iPrecacheHandler.Precache(request);
             }
         }
 
