@@ -325,10 +325,8 @@ namespace CyreTro.MediaServer.Server
                                     string title = datum.First(iTagManager.Audio.AlbumTitle).Value;
                                     string artist = datum.First(iTagManager.Audio.AlbumArtist).Value;
 
-                                    var container = new BrowsableContainer(nId, pId, iUpdateId,
+                                    return new BrowsableContainer(nId, pId, iUpdateId,
                                         title, artist, null, path);
-
-                                    return container;
                                 }
 
                                 return null;
@@ -337,10 +335,8 @@ namespace CyreTro.MediaServer.Server
                             {
                                 string path = iContainerArtworkPathProvider.CreatePath(listTag, name);
 
-                                var container = new BrowsableContainer(nId, pId, iUpdateId,
+                                return new BrowsableContainer(nId, pId, iUpdateId,
                                     name, null, null, path);
-
-                                return container;
                             }
                         }
                         else
