@@ -27,7 +27,7 @@ namespace CyreTro.MediaServer.Server
                 return null;
             }
 
-            bool parsing = true;
+            bool firstLine = true;
             bool extended = false;
 
             List<IPlaylistItem> playlist = new List<IPlaylistItem>();
@@ -58,9 +58,9 @@ namespace CyreTro.MediaServer.Server
                     }
 
                     // Only the very first line can switch on extended mode with #EXTM3U.
-                    if (parsing)
+                    if (firstLine)
                     {
-                        parsing = false;
+                        firstLine = false;
 
                         if (line.StartsWith("#EXTM3U"))
                         {
