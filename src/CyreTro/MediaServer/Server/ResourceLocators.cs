@@ -323,13 +323,13 @@ namespace CyreTro.MediaServer.Server
         /// </summary>
         public static Color HSLtoColor(HSL aColor)
         {
-            int variance;
+            int grey;
             if (aColor.S == 0)                       //HSL values = From 0 to 1
             {
                 // Math.Min caps luminance values pushed above 1, such as the 1.1 and 1.2
                 // multipliers in CreateBox, at white.
-                variance = Math.Min(255, (int)(aColor.L * 255));      //RGB results = From 0 to 255
-                return Color.FromArgb(variance, variance, variance);
+                grey = Math.Min(255, (int)(aColor.L * 255));      //RGB results = From 0 to 255
+                return Color.FromArgb(grey, grey, grey);
             }
 
             double temp1 = 0;
@@ -565,11 +565,11 @@ namespace CyreTro.MediaServer.Server
 
         public static Color HSLtoColor(HSL aColor)
         {
-            int variance;
+            int grey;
             if (aColor.S == 0)                       //HSL values = From 0 to 1
             {
-                variance = Math.Min(255, (int)(aColor.L * 255));      //RGB results = From 0 to 255
-                return Color.FromArgb(variance, variance, variance);
+                grey = Math.Min(255, (int)(aColor.L * 255));      //RGB results = From 0 to 255
+                return Color.FromArgb(grey, grey, grey);
             }
 
             double temp1 = 0;
