@@ -20,7 +20,7 @@ namespace CyreTro.MediaServer.Server
         /// Marks as valid every folder reachable from the roots. Unreachable folder records are
         /// then deleted, along with any items tagged with a folder that is not valid.
         /// </summary>
-        public void AssertIntgrity()
+        public void AssertIntegrity()
         {
             var validFolders = new Dictionary<string, IFolder>();
             var invalidFolders = new Dictionary<string, IFolder>();

@@ -357,7 +357,7 @@ namespace CyreTro.MediaServer.Server
                 db = new DatabaseSQLite(aDataRoot, aTagManager, log, migrationFactory);
 
                 DatabaseIntegrityChecker checker = new DatabaseIntegrityChecker(db, aTagManager);
-                checker.AssertIntgrity();
+                checker.AssertIntegrity();
             }
             catch (Exception e)
             {
