@@ -43,7 +43,7 @@ namespace CyreTro.Os
     {
         private const int kMaxHistoryInDays = 3;
 
-        private readonly string iDataRoot;
+        private readonly string iLogRoot;
         private readonly object iLock;
         private readonly TimeSpan iMaxHistory;
 
@@ -52,12 +52,12 @@ namespace CyreTro.Os
 
         public LogManager(string aDataRoot)
         {
-            iDataRoot = Path.Combine(aDataRoot, "Log");
+            iLogRoot = Path.Combine(aDataRoot, "Log");
             iLock = new object();
             iMaxHistory = new TimeSpan(kMaxHistoryInDays, 0, 0, 0);
 
-            if (!Directory.Exists(iDataRoot)) {
-                Directory.CreateDirectory(iDataRoot);
+            if (!Directory.Exists(iLogRoot)) {
+                Directory.CreateDirectory(iLogRoot);
             }
 
             CreateLogfileLocked(DateTime.Now);
@@ -67,8 +67,8 @@ namespace CyreTro.Os
         {
             lock (iLock) {
                 iFile.Dispose();
-                Directory.Delete(iDataRoot, true);
-                Directory.CreateDirectory(iDataRoot);
+                Directory.Delete(iLogRoot, true);
+                Directory.CreateDirectory(iLogRoot);
                 CreateLogfileLocked(DateTime.Now);
             }
         }
@@ -78,7 +78,7 @@ namespace CyreTro.Os
         /// </summary>
         private void CreateLogfileLocked(DateTime aTimestamp)
         {
-            DirectoryInfo info = new DirectoryInfo(iDataRoot);
+            DirectoryInfo info = new DirectoryInfo(iLogRoot);
 
             foreach (FileInfo file in info.GetFiles()) {
                 string name = file.Name;
@@ -99,7 +99,7 @@ namespace CyreTro.Os
 
             // D2 pads month and day, so month 3 gives "03".
             string filename = string.Format("{0:D2}-{1:D2}-{2:D2}", aTimestamp.Year, aTimestamp.Month, aTimestamp.Day);
-            string path = Path.Combine(iDataRoot, filename);
+            string path = Path.Combine(iLogRoot, filename);
 
             // Opens in append mode, so reopening on the same day continues the existing file.
             iFile = new StreamWriter(path, true);
@@ -130,7 +130,7 @@ namespace CyreTro.Os
 
         public IEnumerable<ILogEntry> Read()
         {
-            DirectoryInfo info = new DirectoryInfo(iDataRoot);
+            DirectoryInfo info = new DirectoryInfo(iLogRoot);
 
             List<ILogEntry> entries = new List<ILogEntry>();
 
