@@ -106,15 +106,13 @@ namespace CyreTro.Os
         public string RegisterXapp(IXappRaw aXapp)
         {
             iXappManager.AddXapp(iId, aXapp);
-            string uri = string.Format("http://localhost:{0}/os/res/{1}/index.html", iFramework.HttpPort, iId);
-            return uri;
+            return string.Format("http://localhost:{0}/os/res/{1}/index.html", iFramework.HttpPort, iId);
         }
 
         public string RegisterXapp(IXappForms aXapp, string aStyleSheet, params IXappFormsModule[] aModules)
         {
             iXappManager.AddXapp(iId, aXapp, aStyleSheet, aModules);
-            string uri = string.Format("http://localhost:{0}/os/res/{1}/index.html", iFramework.HttpPort, iId);
-            return uri;
+            return string.Format("http://localhost:{0}/os/res/{1}/index.html", iFramework.HttpPort, iId);
         }
 
         public string AppRoot { get { return iAppRoot; } }
@@ -502,8 +500,7 @@ namespace CyreTro.Os
 
                 DirectoryInfo info = new DirectoryInfo(installRoot);
                 using (AssemblyDefinition assembly = GetAppAssembly(info)) {
-                    string factoryClass = GetAppFactoryClass(assembly);
-                    return factoryClass;
+                    return GetAppFactoryClass(assembly);
                 }
             }
         }
