@@ -248,9 +248,9 @@ namespace CyreTro.Os
         /// Apps. A subfolder with no app assembly, or with more than one, throws and construction
         /// fails.
         /// </summary>
-        public AppManager(Framework aOs, IXappManager aXappManager)
+        public AppManager(Framework aFramework, IXappManager aXappManager)
         {
-            iFramework = aOs;
+            iFramework = aFramework;
             iXappManager = aXappManager;
 
             iAppRoot = Path.Combine(iFramework.DataRoot, "Apps");
