@@ -239,7 +239,7 @@ namespace peldevio.co.uk
         private Engine iEngine;
         private TabHandlers iHandlers;
         private Binding<bool> iBindingBrowseTreeEnabled;
-        private Binding<bool> iBindingItunesStatus;
+        private Binding<bool> iBindingItunesEnabled;
         private Binding<bool> iBindingMediaAppsEnabled;
         private LibrarySettings iLibrarySettings;
         private ItunesSettings iItunesSettings;
@@ -325,7 +325,7 @@ namespace peldevio.co.uk
             };
 
             var watchableTile = new WatchableTile<TileDefault>(iHandlers.Handler.WatchableThread, content);
-            iBindingItunesStatus = new Binding<bool>(iEngine.ItunesEnabled, b =>
+            iBindingItunesEnabled = new Binding<bool>(iEngine.ItunesEnabled, b =>
             {
 
                 watchableTile.Locked(aTile =>
@@ -376,7 +376,7 @@ namespace peldevio.co.uk
             // Bindings are disposed before the settings objects whose state they reflect, so no
             // callback runs after its settings object is gone.
             iBindingBrowseTreeEnabled.Dispose();
-            iBindingItunesStatus.Dispose();
+            iBindingItunesEnabled.Dispose();
             iBindingMediaAppsEnabled.Dispose();
 
             iLibrarySettings.Dispose();
