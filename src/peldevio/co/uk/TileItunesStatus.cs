@@ -10,7 +10,7 @@ namespace peldevio.co.uk
 	internal class TileItunesStatus : Tile
 	{
 		private readonly CyreTro.MediaServer.Server.Engine		iEngine;
-		private readonly bool									iIsScanning;
+		private readonly bool									iIsRefreshing;
 		private readonly IContainerControl						iButtonsContainer;
 
 		public TileItunesStatus(CyreTro.MediaServer.Server.Engine aEngine, string aTitle, string aDescription, bool aIsRefreshing, IContainerControl aButtonsContainer)
@@ -20,7 +20,7 @@ namespace peldevio.co.uk
 			Title = aTitle;
 			Description = aDescription;
 
-			iIsScanning = aIsRefreshing;
+			iIsRefreshing = aIsRefreshing;
 
 			// Refresh asks the engine to refresh iTunes; the view calls it when the refresh button
 			// is clicked.
@@ -40,7 +40,7 @@ namespace peldevio.co.uk
 		{
 			get
 			{
-				return iIsScanning;
+				return iIsRefreshing;
 			}
 		}
 
