@@ -74,8 +74,8 @@ namespace peldevio.co.uk
             // Must exist before RegisterXapp, which receives it as a module of this plug-in.
             iohJModule = new ohJModule("cyretro.org.j", aContext.AppRoot);
 
-            // RegisterXapp returns the stylesheet reference that is passed on to the engine.
-            String stylesheet = aContext.RegisterXapp(this, "css/main.css", iohJModule);
+            // RegisterXapp returns the page's URL, which is passed on to the engine as its presentation URL.
+            String presentationUrl = aContext.RegisterXapp(this, "css/main.css", iohJModule);
 
             IHostServices hostServices = aContext.HostServices;
             Action<Action> gdi;
@@ -99,7 +99,7 @@ namespace peldevio.co.uk
             }
 
             iEngine = new Engine(aContext.WatchableThread, gdi, iGitUri, iCompany, iCompanyUri,
-                                iTitle, iProductUri, stylesheet, iContext.DataRoot,
+                                iTitle, iProductUri, presentationUrl, iContext.DataRoot,
                                 Path.Combine(iAppPath, "cyretro.org.mediaserver"),
                                 iIconPath, aDefaultItunesLocation);
 
