@@ -123,8 +123,7 @@ namespace peldevio.co.uk
             // Each watchable tile in the collection gets its own watcher control inside the
             // scroller, kept in the collection's index order.
             iMainBinding = new BindingOrdered<IWatchable<TileDefault>>(iMainCollection, iScrollContainer, (item => {
-                var d = new TileWatcherControl<TileDefault>(iHandlers, item);
-                return d;
+                return new TileWatcherControl<TileDefault>(iHandlers, item);
             }));
 
             // add containers to main body

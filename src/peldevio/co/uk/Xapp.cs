@@ -149,13 +149,12 @@ namespace peldevio.co.uk
             }
             // Overwritten on each call, so this field holds only the latest tab's handler.
             iohJModuleTabHandler = iohJModule.CreateTabHandler(aHandler);
-            MainTab tab = new MainTab(
+            return new MainTab(
                 new TabHandlers(aHandler, iohJModuleTabHandler),
                 iEngine,
                 iControllerPreferences.WatchablePreferences,
                 iHelper,
                 iTitle, iSubtitle, iDescription, iHelpLink, iProductName, iVersion);
-            return tab;
         }
 
         /// <summary>
