@@ -36,7 +36,7 @@ namespace peldevio.co.uk
 
 			// Tile swaps go through the moderator on the handler's watchable thread, so status
 			// changes arriving in quick succession do not each rebuild the tile.
-			iModerator = new XappModerator(((IXappTabHandler)aHandlers.Handler).WatchableThread, 3000);
+			iModerator = new XappModerator(aHandlers.Handler.WatchableThread, 3000);
 
 			iBindingItunesStatus = new Binding<IItunesStatus>(iEngine.ItunesStatus, delegate(IItunesStatus item)		// current selected itunes location
 			{
