@@ -21,7 +21,6 @@ namespace peldevio.co.uk
         {
             Items = aTile.Items;
             SelectedValue = aTile.SelectedValue;
-            Items = aTile.Items;
             ActionSetSelectedValue = aTile.ActionSetSelectedValue;
         }
 
