@@ -1,7 +1,7 @@
 namespace peldevio.co.uk
 {
     /// <summary>
-    /// Fade times passed to the audio player.
+    /// Fade times of the settings page's main scroller.
     /// </summary>
     public static class FadeSettings
     {

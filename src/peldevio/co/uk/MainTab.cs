@@ -113,8 +113,8 @@ namespace peldevio.co.uk
             iScrollContainer = iHandlers.HandlerOhJ.CreateScroller(new JScrollerOptions());
             // The scroller fades in over 500 and has no fade out, so switching pages hides it at
             // once.
-            iScrollContainer.FadeIn = 500;
-            iScrollContainer.FadeOut = 0;
+            iScrollContainer.FadeIn = FadeSettings.kFadeIn;
+            iScrollContainer.FadeOut = FadeSettings.kFadeOut;
 
             // set up main tiles
 
