@@ -127,7 +127,7 @@ namespace peldevio.co.uk
         public extern static bool CreateProcessAsUser(IntPtr aToken, String aApplicationName, String aCommandLine, ref SECURITY_ATTRIBUTES aProcessAttributes, ref SECURITY_ATTRIBUTES aThreadAttributes, bool aInheritHandle, int aCreationFlags, IntPtr aEnvironment, String aCurrentDirectory, ref STARTUPINFO aStartupInfo, out PROCESS_INFORMATION aProcessInformation);
 
         [DllImport("advapi32.dll", EntryPoint = "DuplicateTokenEx", SetLastError = true)]
-        public extern static bool DuplicateTokenEx(IntPtr aExistingTokenHandle, uint aDesiredAccess, ref SECURITY_ATTRIBUTES laThreadAttributes, Int32 aTokenType, Int32 aImpersonationLevel, ref IntPtr aDuplicateTokenHandle);
+        public extern static bool DuplicateTokenEx(IntPtr aExistingTokenHandle, uint aDesiredAccess, ref SECURITY_ATTRIBUTES aTokenAttributes, Int32 aTokenType, Int32 aImpersonationLevel, ref IntPtr aDuplicateTokenHandle);
 
         [DllImport("kernel32.dll", EntryPoint = "OpenProcess")]
         private extern static IntPtr OpenProcess(uint aDesiredAccess, bool aInheritHandle, uint aProcessId);
